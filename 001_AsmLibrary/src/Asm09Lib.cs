@@ -350,6 +350,13 @@ namespace AsmLibrary
 
         public delegate void CallBack(string text);
 
+        // shift_jis と windows-1252 を使えるようにする
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void RegisterEncodings()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
+
         public Dictionary<int, byte> Obj { get; } = new Dictionary<int, byte>();
 
         public ushort StartAddress

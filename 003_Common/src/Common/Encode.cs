@@ -25,6 +25,12 @@ namespace Common
 			EUC = 51932,
 			UTF7 = 65000,
 			UTF8 = 65001}
+		// Shift JIS などのコードページを使えるようにする
+		[System.Runtime.CompilerServices.ModuleInitializer]
+		internal static void RegisterCodePages()
+		{
+			System.Text.Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+		}
 		public static byte[] Str2Bin(string s, Encoding encode)
 		{
 			return System.Text.Encoding.GetEncoding((int)encode).GetBytes(s);
