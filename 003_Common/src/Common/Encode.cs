@@ -59,7 +59,7 @@ namespace Common
 			foreach (KeyValuePair<string, string> item in esc)
 			{	StringBuilder work = new StringBuilder();
 				for (int idx = 0; idx < s.Length; idx++)
-				{	if (s.Substring(idx).StartsWith(item.Key)) {work.Append(item.Value);}
+				{	if (s.Substring(idx).StartsWith(item.Key, StringComparison.Ordinal)) {work.Append(item.Value);}
 					else work.Append(s[idx]);}
 				s = work.ToString();}
 			return s;
