@@ -25,6 +25,12 @@ namespace Common
 			EUC = 51932,
 			UTF7 = 65000,
 			UTF8 = 65001}
+		// Shift JIS などのコードページを使えるようにする
+		[System.Runtime.CompilerServices.ModuleInitializer]
+		internal static void RegisterCodePages()
+		{
+			System.Text.Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+		}
 		public static byte[] Str2Bin(string s, Encoding encode)
 		{
 			return System.Text.Encoding.GetEncoding((int)encode).GetBytes(s);
@@ -53,7 +59,7 @@ namespace Common
 			foreach (KeyValuePair<string, string> item in esc)
 			{	StringBuilder work = new StringBuilder();
 				for (int idx = 0; idx < s.Length; idx++)
-				{	if (s.Substring(idx).StartsWith(item.Key)) {work.Append(item.Value);}
+				{	if (s.Substring(idx).StartsWith(item.Key, StringComparison.Ordinal)) {work.Append(item.Value);}
 					else work.Append(s[idx]);}
 				s = work.ToString();}
 			return s;
