@@ -583,7 +583,7 @@ _FSR8 proc
 * A = A + B (A at 8,u, B at 19,u)
 _FADDX proc
  tst 22,u
- beq @r
+ lbeq @r
  tst 11,u
  beq @sw
  ldd 9,u
