@@ -606,9 +606,14 @@ _FADDX proc
 @al cmpd #72
  bge @r
  leax 19,u
+* B shifted right by D bits; a lost 1 bit is kept in bit 0 of the guard byte (sticky)
 @by cmpd #8
  blt @bi
  pshs d
+ lda 10,x
+ beq @k
+ lda #1
+@k pshs a
  ldd 8,x
  std 9,x
  ldd 6,x
@@ -618,6 +623,9 @@ _FADDX proc
  ldb 3,x
  clra
  std 3,x
+ puls a
+ ora 10,x
+ sta 10,x
  puls d
  subd #8
  bra @by
@@ -625,7 +633,11 @@ _FADDX proc
  beq @eq
  andcc #$FE
  lbsr _FSR8
- decb
+ bcc @j
+ lda #1
+ ora 10,x
+ sta 10,x
+@j decb
  bra @bi
 @eq lda 8,u
  eora 19,u
