@@ -11,9 +11,13 @@
 *   +3..+9 mantissa M0..M6 with the leading 1 in M0 bit 7  +10 guard byte
 *   a mantissa with M0 = 0 is the value zero.
 *
+* Results are rounded to nearest (halves away from zero); overflow and x/0 give the
+* largest value, underflow gives 0.
+*
 * The work frame of _FBIN/_FCV/_FINC (U = its base):
-*   0..7 T (packed result)  8..18 FX A  19..29 FX B
-*   30,31 parameters  32,33 caller's U  34,35 return address  36.. operands
+*   0..7 T (packed result)  8..18 FX A  19..29 FX B  30,31 parameters
+*   _FBIN/_FCV: 32,33 caller's U  34,35 return address  36.. operands
+*   _FINC:      32,33 Y  34,35 caller's U
 * Every routine keeps U and DP.  The double result of a function lives at _WORK+0..7.
 *
 
