@@ -34,6 +34,48 @@ namespace MCC
 		static string[][] ctext;
 		static string options = "";
 		
+		static int Main(string[] args)
+		{
+			try
+			{	CLib cc = new CLib();
+				SetDefaultOptions(ref cc);
+				options = GetParameters(args, true);
+				if (inFile.Count == 0)
+				{	Console.WriteLine("使い方: MCC [オプション] ファイル名.c ...");
+					Console.WriteLine("  /O[名前]  Sフォーマットを出力    /B[名前]  バイナリを出力    /A[名前]  アセンブラを出力");
+					Console.WriteLine("  /D名前=値 マクロ定義    /Sアドレス 開始アドレス    /W[n] 警告レベル(1～5)    /-W 警告なし");
+					Console.WriteLine("  /M 削除した関数を表示    /F floatを許可    /-OPT 最適化なし    /-REMOVE 未使用関数を残す");
+					Console.WriteLine("  /-I 暗黙の関数宣言なし    /-J 漢字処理なし    /-L ブランチ最適化なし");
+					return 0;}
+				path = Path.GetDirectoryName(Path.GetFullPath(inFile[0]));
+				string name = Path.Combine(path, Path.GetFileNameWithoutExtension(inFile[0]));
+				cc.Defines = Defines;
+				cc.IsKanji = IsJ;
+				cc.EnableCallBack = true;
+				cc.SendMessage = SendMessage;
+				ctext = inFile.Select(f => cc.ReadText(f, IsJ)).ToArray();
+				int res = cc.Execute(ctext, inFile.Select(GetFilename).ToArray(), out asmtext, options);
+				ErrorList(cc);
+				if (res == -2) return 1;
+				if (IsA) asmFile = name + ".asm";
+				if (!asmFile.Equals("")) cc.WriteText(asmFile, asmtext, IsJ);
+				Asm09Lib asm = new Asm09Lib();
+				asm.EnableCallBack = true;
+				asm.SendMessage = SendMessage;
+				lib = asm.GetIncludedSource(asmtext, path, true, IsJ, false, IsR);
+				byte[] bin;
+				int ares = asm.Execute(lib, out bin, IsL, false, true, IsJ);
+				AssembleList(asm);
+				if (ares == -2) return 1;
+				if (IsO) outFile = name + ".mot";
+				if (!outFile.Equals("")) FileUtility.WriteMotorolaS(outFile, bin, asm.StartAddress, asm.EntryAddress, Path.GetFileNameWithoutExtension(outFile), IsJ ? Encode.Encoding.SJIS : Encode.Encoding.ASCII);
+				if (IsB) binFile = name + ".bin";
+				if (!binFile.Equals("")) File.WriteAllBytes(binFile, asm.BinaryCode);
+				return 0;}
+			catch (Exception e)
+			{	Console.WriteLine(e.Message);
+				return 1;}
+		}
 		static void SetDefaultOptions(ref CLib cc)
 		{
 			// Config defaults are parsed with IsSetFile false, so a bare word there throws instead
