@@ -69,7 +69,7 @@ _DIVU16 proc
 * unsigned D % X : D = remainder
 *-----------------------------------------
 _MODU16 proc
- lbsr _DIVU16
+ bsr _DIVU16
  tfr x,d
  rts
  endp
@@ -81,34 +81,34 @@ _MODU16 proc
 _DIVS16 proc
  pshs d,x
  tsta
- bpl @1
+ bpl @l1
  nega
  negb
  sbca #0
-@1 exg d,x
+@l1 exg d,x
  tsta
- bpl @2
+ bpl @l2
  nega
  negb
  sbca #0
-@2 exg d,x
- lbsr _DIVU16
+@l2 exg d,x
+ bsr _DIVU16
  tst ,s
- bpl @3
+ bpl @l3
  exg d,x
  nega
  negb
  sbca #0
  exg d,x
-@3 pshs a
+@l3 pshs a
  lda 1,s
  eora 3,s
  puls a
- bpl @4
+ bpl @l4
  nega
  negb
  sbca #0
-@4 leas 4,s
+@l4 leas 4,s
  rts
  endp
 
@@ -116,7 +116,7 @@ _DIVS16 proc
 * signed D % X : D = remainder (sign of the dividend)
 *-----------------------------------------
 _MODS16 proc
- lbsr _DIVS16
+ bsr _DIVS16
  tfr x,d
  rts
  endp
@@ -159,9 +159,9 @@ _SLU16 proc
 *-----------------------------------------
 _SRS16 proc
  cmpx #15
- bls @1
+ bls @l1
  ldx #15
-@1 leax ,x
+@l1 leax ,x
  beq @done
 @loop asra
  rorb
@@ -308,9 +308,9 @@ _SEX32 proc
 *-----------------------------------------
 _TST32 proc
  cmpd #0
- bne @1
+ bne @l1
  cmpx #0
-@1 rts
+@l1 rts
  endp
 
 *-----------------------------------------
@@ -412,16 +412,16 @@ _MULS32 proc
  mul
  addd 1,s
  std 1,s
- bcc @1
+ bcc @l1
  inc ,s
-@1 lda 13,s
+@l1 lda 13,s
  ldb 6,s
  mul
  addd 1,s
  std 1,s
- bcc @2
+ bcc @l2
  inc ,s
-@2 ldd ,s
+@l2 ldd ,s
  std 10,s
  ldd 2,s
  std 12,s
@@ -483,7 +483,7 @@ _MODU32 proc
  pshs d,x
  ldd 4,s
  ldx 6,s
- lbsr _DIVU32
+ bsr _DIVU32
  std 10,s
  stx 12,s
  leas 8,s
@@ -503,27 +503,27 @@ _DIVS32 proc
  pshs d,x
 * 0-3,s |dividend|  4,s quotient sign  5-8,s |divisor|  11-14,s dividend
  tsta
- bpl @1
+ bpl @l1
  leax ,s
- lbsr _NEGD32
-@1 tst 5,s
- bpl @2
+ bsr _NEGD32
+@l1 tst 5,s
+ bpl @l2
  leax 5,s
- lbsr _NEGD32
-@2 ldd 5,s
+ bsr _NEGD32
+@l2 ldd 5,s
  ldx 7,s
- lbsr _DIVU32
+ bsr _DIVU32
  std 5,s
  stx 7,s
  tst 4,s
- bpl @3
+ bpl @l3
  leax ,s
- lbsr _NEGD32
-@3 tst 11,s
- bpl @4
+ bsr _NEGD32
+@l3 tst 11,s
+ bpl @l4
  leax 5,s
- lbsr _NEGD32
-@4 ldd ,s
+ bsr _NEGD32
+@l4 ldd ,s
  std 11,s
  ldd 2,s
  std 13,s
@@ -543,7 +543,7 @@ _MODS32 proc
  pshs d,x
  ldd 4,s
  ldx 6,s
- lbsr _DIVS32
+ bsr _DIVS32
  std 10,s
  stx 12,s
  leas 8,s
@@ -607,9 +607,9 @@ _SLU32 proc
 
 _SRS32 proc
  cmpd #31
- bls @1
+ bls @l1
  ldb #31
-@1 tstb
+@l1 tstb
  beq @done
 @loop asr ,x
  ror 1,x
