@@ -54,7 +54,7 @@ namespace MCC
 				cc.EnableCallBack = true;
 				cc.SendMessage = SendMessage;
 				ctext = inFile.Select(f => cc.ReadText(f, IsJ)).ToArray();
-				int res = cc.Execute(ctext, inFile.Select(GetFilename).ToArray(), out asmtext, options);
+				int res = cc.Execute(ctext, inFile.Select(f => GetFilename(Path.GetFullPath(f))).ToArray(), out asmtext, options);
 				ErrorList(cc);
 				if (res == -2) return 1;
 				if (IsA) asmFile = name + ".asm";
