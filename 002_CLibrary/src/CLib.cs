@@ -6,6 +6,31 @@ public partial class CLib
 
 
 {
+	public delegate void CallBack(string text);
+	private delegate CalcObj CalcExp(TokenTree exp);
+	/// <summary>
+	/// Token kinds, tree nodes, symbols and expression kinds. Val | RightValue gives VarExp, and
+	/// ConstExp holds both bits, so ConstExp | RightValue and ConstExp | Val stay ConstExp.
+	/// </summary>
+	private enum Type
+	{
+		Null = 0, Val = 1, RightValue = 2, VarExp = 3, ConstExp = 7, IntExp = 8,
+		Comment, Asm, Blank, Include, Pragma, Error, Warning, Line, Define, If, Identifier, String, Char,
+		Arithmetic, IncDec, Assign, StructRef, Compare, Logical, Shift, Omit, LCurl, RCurl, LParen, RParen,
+		LBracket, RBracket, Comma, Colon, SemiColon, Period, Sharp, Question, Other, Eol, Keyword, Class,
+		DType, Macro, Register, Cast, FuncCall, Pointer, AndPointer, Sign, AfterIncDec,
+		Var, FuncPtr, Proto, Bit, Function, Enum, Synonym, Unknown, Array, Block
+	}
+	/// <summary>
+	/// The order is the rank of the usual arithmetic conversions (compared with &gt;=).
+	/// </summary>
+	private enum DType { Void, Char, UChar, Enum, Int, UInt, Long, ULong, Float, Double, LDouble, Pointer, Struct, Union }
+	public enum ErrorCode
+	{
+		ラベル重複定義 = 21, マクロ不正 = 24, 変数不正 = 50, 変数重複定義 = 52, 関数不正 = 54, コンパイル不正 = 64,
+		条件コンパイル不正 = 66, ファイル不正 = 68, 式不正 = 80, データ型不正 = 84, 型変換不正 = 86, 文法不正 = 90,
+		リンク不正 = 96, デバッグ保守 = 99
+	}
 	private partial class VarInfo : BaseObj
 	{
 		public new bool Compare(VarInfo var)
@@ -514,7 +539,7 @@ public partial class CLib
 		}
 		IEnumerator IEnumerable.GetEnumerator()
 		{
-			return new Enumerator<AsmText>(_list);
+			return _list.GetEnumerator();
 		}
 		public AsmText this[int index]
 		{
@@ -744,7 +769,7 @@ public partial class CLib
 		}
 		IEnumerator IEnumerable.GetEnumerator()
 		{
-			return new Enumerator<Token>(_list);
+			return _list.GetEnumerator();
 		}
 		/// <summary>
 		/// Out-of-range reads return a fresh "null" token instead of throwing, so lookahead past

@@ -31,8 +31,8 @@ namespace CLibrary
             switch (exp.DataType)
             {
                 case DType.Char:
-                case DType.Short:
-                case DType.UShort:
+                case DType.Long:
+                case DType.ULong:
                 case DType.Int:
                 case DType.UInt:
                 case DType.Enum:

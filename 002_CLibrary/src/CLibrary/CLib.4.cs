@@ -246,7 +246,7 @@ namespace CLibrary{
                     // An escaped single quote is left by UnEscape as "\'" and is reduced to "'"
                     // here.
                     buff = Common.Encode.UnEscape(buff).Replace("\\'", "'");
-                    byte[] b = Common.Encode.Str2Bin(buff, IsKanji ? Common.Encode.Encoding.ShiftJIS : Common.Encode.Encoding.CP1252);	//日本語対応
+                    byte[] b = Common.Encode.Str2Bin(buff, IsKanji ? Common.Encode.Encoding.SJIS : Common.Encode.Encoding.ASCII);	//日本語対応
                     // Character constants are converted to bytes in the active encoding. One byte
                     // gives a char. Two or more bytes (a Shift JIS kanji, or 'ab') give an int
                     // built from the first two bytes, high byte first. For 'ab' that is

@@ -25,7 +25,7 @@ namespace CLibrary
             // The main file is resolved with std false, so its own directory and the program
             // directory are put ahead of the library path when searched.
             string[] path={GetFilePath(fileName, false)};
-            string[][] source={ FileUtility.ReadText(path[0], IsKanji ? Common.Encode.Encoding.Shift_JIS : Common.Encode.Encoding.Western)};
+            string[][] source={ FileUtility.ReadText(path[0], IsKanji ? Common.Encode.Encoding.SJIS : Common.Encode.Encoding.ASCII)};
 
             Text.Clear();
             Err.Clear();
@@ -44,12 +44,12 @@ namespace CLibrary
 
         public string[] ReadText(string fileName, bool kanji)
         {
-            return FileUtility.ReadText(fileName, kanji ? Common.Encode.Encoding.Shift_JIS : Common.Encode.Encoding.Western);
+            return FileUtility.ReadText(fileName, kanji ? Common.Encode.Encoding.SJIS : Common.Encode.Encoding.ASCII);
         }
 
         public void WriteText(string fileName, string[] text, bool kanji)
         {
-            FileUtility.WriteText(fileName, text, kanji ? Common.Encode.Encoding.Shift_JIS : Common.Encode.Encoding.Western);
+            FileUtility.WriteText(fileName, text, kanji ? Common.Encode.Encoding.SJIS : Common.Encode.Encoding.ASCII);
         }
 
         #region プリプロセス・トークン・構文解析
@@ -439,7 +439,7 @@ namespace CLibrary
                 }
             }
             VarInfo var=id.Type==Type.Var ? Tran2Var(ds, id) : Tran2FuncPtr(ds, id);
-            if (var.DataType==DType.Undefined && (var.IsSimple() || var.IsLastArray()))
+            if (var.DataType==DType.Void && (var.IsSimple() || var.IsLastArray()))
             {
                 throw new CException(String.Format(CMsg.IllegalDataType, var.Name), ErrorCode.文法不正);
             }

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using Common;
-using Common.Encode;
+using static Common.Encode;
 
 namespace CLibrary
 {
@@ -485,7 +485,7 @@ namespace CLibrary
                             // instead of unbounded recursion. The included lines reach Text under
                             // the same unit number, so they compile in the includer's translation
                             // unit.
-                            _PreProcess(FileUtility.ReadText(path, IsKanji ? Encoding.ShiftJIS : Encoding.Windows1252), path, unit, ++nest);
+                            _PreProcess(FileUtility.ReadText(path, IsKanji ? Encoding.SJIS : Encoding.ASCII), path, unit, ++nest);
                             clist = "";
                         }
                         catch (Exception e)

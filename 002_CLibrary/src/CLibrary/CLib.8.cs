@@ -8,7 +8,6 @@ namespace CLibrary
 {
     public partial class CLib
     {
-       static AsmCode Code;
 
         #region Statement（ステートメント解析）
         //-----------------------------------

@@ -7,7 +7,7 @@ using Common;
 namespace CLibrary {
 	public partial class CLib {
 		#region ■ 6809
-		private class AsmCode09 : AsmCode {
+		private partial class AsmCode09 : AsmCode {
 
 			public override List<string> AsmSetInivals( VarInfo var ) {
 				var ret = new List<string>();
@@ -290,7 +290,7 @@ namespace CLibrary {
 					ret.Add( sv.Value + " proc" );
 					string s = " fcb ";
 					//日本語文字列を考慮
-					foreach ( byte b in Encode.Str2Bin( sv.Key, KanjiEnabled ? Encode.Encoding.Shift_JIS : Encode.Encoding.Latin1 ) ) {
+					foreach ( byte b in Encode.Str2Bin( sv.Key, KanjiEnabled ? Encode.Encoding.SJIS : Encode.Encoding.ASCII ) ) {
 
 						s += "$" + b.ToString( "x2" ) + ",";
 					}

@@ -350,7 +350,7 @@ namespace CLibrary
                     if (list.Text.Equals("!") || list.Text.Equals("~") || list.Text.Equals("&"))
                     {
                         var root = new TokenTree(list.Current());       //表示用
-                        root.Type = list.Text.Equals("&") ? Type.AndPointer : Type.Not;
+                        root.Type = list.Text.Equals("&") ? Type.AndPointer : Type.Logical;
                         list.MoveNext();
                         root.Node.Add(GetExpBeforeOperator(ref list));
                         // The operand of & is marked as an lvalue because its address is taken
@@ -398,10 +398,10 @@ namespace CLibrary
                 case Type.Identifier:
                     val = new TokenTree(list.Current());
                     // An undeclared name is an error unless implicit functions are enabled. In
-                    // that case it is typed as Function.
+                    // that case it is typed as Unknown.
                     if (!IdTable.ContainsKey(list.Text) && !ImplictFunction)
                         throw new CException(String.Format(CMsg.UndefId, list.Text), ErrorCode.変数不正);
-                    val.Type = (Type)(IdTable.ContainsKey(list.Text) ? IdTable[list.Text].Type : Type.Function);
+                    val.Type = (Type)(IdTable.ContainsKey(list.Text) ? IdTable[list.Text].Type : Type.Unknown);
                     list.MoveNext();
                     break;
                 case Type.LParen:
@@ -497,7 +497,7 @@ namespace CLibrary
         /// Compiles an expression whose value is not kept. The result is pulled off the stack once
         /// evaluation is done.
         /// </summary>
-        private CalcObj Expression(ref TokenList list, Type exptype, bool iscommma)
+        private CalcObj Expression(ref TokenList list, Type exptype, bool iscommma = false)
         {
             string exp;
             var root = GetExpression(ref list, iscommma, out exp);
