@@ -1,4 +1,4 @@
-using System;using System.Collections.Generic;namespace CLibrary
+using System.Collections.Generic;namespace CLibrary
 {
 public partial class CLib
 {
