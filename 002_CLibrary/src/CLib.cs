@@ -169,8 +169,8 @@ public partial class CLib
 				case DType.UInt:
 				// Pointers are truncated like UInt, so a pointer constant wraps at 16 bits.
 				case DType.Pointer:	Value = (ushort)Value;	goto case DType.Void;
-				case DType.Long:	Value = (int)Value;	goto case DType.Void;
-				case DType.ULong:	Value = (uint)Value;	goto case DType.Void;
+				case DType.Long:	Value = (int)(long)Value;	goto case DType.Void;
+				case DType.ULong:	Value = (uint)(long)Value;	goto case DType.Void;
 				case DType.Float:	Value = (float)Value;	goto case DType.Void;
 				// Any type not listed here is treated as an internal error, not as a user's bad
 				// cast.

@@ -40,7 +40,7 @@ namespace CLibrary
                     case DType.ULong:
                         // The cast to int keeps the low 32 bits, which fill D and X as one 8-digit
                         // immediate. For example, 65536 gives "$00010000".
-                        code.Add(" ld@e #$" + ((int)val).ToString("X8"));
+                        code.Add(" ld@e #$" + ((int)(long)val).ToString("X8"));
                         code.Add(" pshs d,x");
                         break;
                     case DType.Float:
