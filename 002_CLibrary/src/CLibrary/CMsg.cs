@@ -28,7 +28,7 @@ namespace CLibrary
         public const string FunctionUnmatch = "関数の型が一致しません('{0}' <- '{1}')";
         public const string IfValueUnmatch = "比較する値の型が一致しません('{0}', '{1}')";
         public const string IgnoreSignedBit = "ビットフィールド'{0}'の符号は無視されます";
-        public const string IllegalCast = "'{1}'から'{0}'へはキャストできません";
+        public const string IllegalCast = "'{0}'から'{1}'へはキャストできません";
         public const string IllegalClass = "関数に'{0}'は指定できません";
         public const string IllegalDataType = "データ型が不正です({0})";
         public const string IllegalMemOperator = "構造体へのポインタに'.'は使用できません";
