@@ -1,0 +1,161 @@
+using System;
+using System.IO;
+using System.Linq;
+using CLibrary;
+using Xunit;
+
+namespace MCC.Tests
+{
+	public class CLibTests
+	{
+		static string TempDir()
+		{
+			string d = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(d);
+			File.WriteAllLines(Path.Combine(d, "my.h"), new[] { "/* header */", "#define SQR(x) ((x)*(x))", "#define TEN 10" });
+			return d;
+		}
+
+		static string[] Compile(string src, out int r, out CLib cc, string option = "")
+		{
+			string d = TempDir(), fn = Path.Combine(d, "t.c");
+			File.WriteAllText(fn, src);
+			cc = new CLib { LibPath = d };
+			r = cc.Execute(File.ReadAllLines(fn), fn, out string[] asm, option);
+			return asm;
+		}
+
+		static string[] Ok(string src)
+		{
+			string[] asm = Compile(src, out int r, out CLib cc);
+			Assert.True(r == 0, string.Join("\n", cc.ErrorInformation.Select(e => e.Message)));
+			return asm;
+		}
+
+		// Each expected line must appear, in this order, at the start of an assembly line.
+		static void Seq(string[] asm, params string[] lines)
+		{
+			int i = 0;
+			foreach (string s in asm) if (i < lines.Length && s.StartsWith(lines[i])) i++;
+			Assert.True(i == lines.Length, "missing: " + (i < lines.Length ? lines[i] : ""));
+		}
+
+		static CLib.ErrorInfo Error(string src, string option = "")
+		{
+			Compile(src, out int r, out CLib cc, option);
+			Assert.Equal(-2, r);
+			return cc.ErrorInformation.First(e => e.Type == -2);
+		}
+
+		[Fact]
+		public void ExecuteCompilesOneAndSeveralSources()
+		{
+			Seq(Ok("int main()\n{\n    return 3;\n}\n"), " lbsr main", " lib cint09.asm", "main proc", " ldd #$0003", " puls u,pc", " endp");
+			var cc = new CLib();
+			int r = cc.Execute(new[] { new[] { "int g = 7;" }, new[] { "extern int g;", "int main() { return g; }" } },
+				new[] { "a.c", "b.c" }, out string[] asm);
+			Assert.Equal(0, r);
+			Seq(asm, " ldd #$0007", " std <g+0", "*翻訳単位'a.c'", "*翻訳単位'b.c'", "main proc", " ldd <g+0", "g equ _WORK+");
+		}
+
+		[Fact]
+		public void GetIncludedSourceWithAndWithoutComments()
+		{
+			string d = TempDir(), fn = Path.Combine(d, "m.c");
+			File.WriteAllLines(fn, new[] { "#include \"my.h\"", "int a = TEN; /* note */" });
+			string[] all = new CLib().GetIncludedSource(fn, "", false, true);
+			Assert.Contains("/* header */", all);
+			Assert.Contains("int a = 10; /* note */", all);
+			string[] bare = new CLib().GetIncludedSource(fn, "", true, true);
+			Assert.DoesNotContain(bare, s => s.Contains("/*") || s.Contains("note"));
+			Assert.Contains(bare, s => s.Trim() == "int a = 10;");
+		}
+
+		[Fact]
+		public void ReadAndWriteTextInKanjiAndWestern()
+		{
+			string fn = Path.Combine(TempDir(), "k.c");
+			var cc = new CLib();
+			cc.WriteText(fn, new[] { "/* 漢字 */" }, true);
+			Assert.Equal(new byte[] { 0x8A, 0xBF, 0x8E, 0x9A }, File.ReadAllBytes(fn).Skip(3).Take(4).ToArray());
+			Assert.Equal("/* 漢字 */", cc.ReadText(fn, true)[0]);
+			cc.WriteText(fn, new[] { "/* café */" }, false);
+			Assert.Equal(0xE9, File.ReadAllBytes(fn)[6]);
+			Assert.Equal("/* café */", cc.ReadText(fn, false)[0]);
+		}
+
+		[Fact]
+		public void PreprocessorDefinesConditionsAndIncludes()
+		{
+			Seq(Ok("#include \"my.h\"\n#define ADD(a, b) ((a) + (b))\n#if TEN > 5\nint x = SQR(3);\n#elif 1\nint x = 1;\n#else\nint x = 2;\n#endif\n" +
+				"#ifdef NOPE\nint y = 1;\n#else\nint y = ADD(TEN, 2);\n#endif\n#ifndef TEN\n#error no\n#endif\nint main() { return x + y; }\n"),
+				" ldd #$0009", " std <x+0", " ldd #$000C", " std <y+0");
+		}
+
+		[Fact]
+		public void DeclarationsOfGlobalsArraysPointersStructsEnumsTypedefsAndBitFields()
+		{
+			string[] asm = Ok("long l = 100000; char s[] = \"hi\"; int a[2][2] = {{1, 2}, {3, 4}}; char *m = s;\n" +
+				"typedef struct pt { int x; char c; } PT; PT q = {5, 6}; union u { long l; int w[2]; } uu;\n" +
+				"enum e { A, B = 5, C }; struct bits { unsigned f : 1; unsigned g : 3; } bf;\n" +
+				"int main() { bf.g = C; return l + s[0] + a[1][0] + *m + q.x + sizeof(PT) + uu.w[1]; }\n");
+			Seq(asm, " ldd #$0001", " ldx #$86A0", " std <l+0", " stx <l+0+2", " leax s+0,pcr", " ldb #$0068", " stb 0,x", " ldb #$0000",
+				" stb 2,x", " leax __a+0,pcr", " ldd #$0004", " std 6,x", " leax s+0,pcr", " stx <m+0", " ldd #$0005", " ldb #$0006", " stb 2,x",
+				"main proc", " ldd #$0006", " lda #241", " andb #7", " lslb", " leax __a+0+4,pcr", " ldb [m+0,pcr]", " ldx #$0003",
+				" leax uu+0+2,pcr", "l equ _WORK+0", "m equ _WORK+4", "s equ _WORK+6", "__a equ _WORK+9", "q equ _WORK+17", "uu equ _WORK+20",
+				"bf equ _WORK+24", "_SSTACK equ _WORK+25");
+		}
+
+		[Fact]
+		public void StatementsBranchAsTheCSays()
+		{
+			string[] asm = Ok("int f(int n)\n{\n    int i, s;\n    s = 0;\n    for (i = 0; i < n; i++) { if (i == 3) continue; if (i > 8) break; s += i; }\n" +
+				"    while (s > 100) s--;\n    do { s++; } while (s < 20);\n    switch (s) { case 1: s = 2; break; case 20: s = 3; break; default: s = 4; }\n" +
+				"    if (s != 3) goto out;\n    return s;\nout:\n    return 0;\n}\nint main() { return f(4); }\n");
+			Seq(asm, "f proc", "_l000000 equ *", " subd 4,u", " lbge _l000002", " subd #$0003", " lbne _l000003", " lbra _l000001",
+				" subd #$0008", " lble _l000004", " lbra _l000002", " addd -2,u", "_l000001 equ *", " addd #$0001", " lbra _l000000",
+				"_l000002 equ *", "_l000005 equ *", " subd #$0064", " lble _l000006", " lbra _l000005", "_l000007 equ *", " addd #$0001",
+				" lblt _l000007", " cmpd #$0001", " lbeq _sw000010_1", " cmpd #$0014", " lbeq _sw000010_20", " lbra _sw000010_default",
+				" ldd #$0002", " lbra _l000011", " ldd #$0003", " lbra _l000011", "_sw000010_default equ *", " ldd #$0004", "_l000011 equ *",
+				" subd #$0003", " lbeq _l000012", " lbra _l000013", "_l000012 equ *", " ldd -4,u", "_l000013 equ *", " clra", " endp");
+		}
+
+		[Fact]
+		public void ExpressionsOfCharIntLongFloatAndDouble()
+		{
+			string[] asm = Ok("char c = -3; unsigned char uc = 250; int i; long l; float f = 1.5; double d = 2.25;\n" +
+				"int main() { i = c + 1; i = i % 5 << 1; l = l * 2; f = f * 2.0; d = d / 3.0; return i > 3 && l < 10 || !c; }\n");
+			Seq(asm, " ldb #$FFFD", " stb <c+0", " ldd #$7F40", " ldd #$8010", " ldb <c+0", " sex", " lbsr _MODS16",
+				" lbsr _MULS32", " lbsr _F32TO64", " ldd #$8000", " lbsr _MULF64", " lbsr _F64TO32", " ldd #$8040", " lbsr _DIVF64");
+		}
+
+		[Fact]
+		public void SyntaxErrorGivesLineAndMessage()
+		{
+			var e = Error("int main()\n{\n    int a;\n    a = 1 +;\n    return a;\n}\n");
+			Assert.Equal(4, e.FileLine);
+			Assert.Equal("式の構文が不正です(;)", e.Message);
+		}
+
+		[Fact]
+		public void UndeclaredNameWithImplicitFunctionsOff()
+		{
+			const string src = "int main()\n{\n    int a;\n    a = foo(1);\n    return a;\n}\n";
+			var e = Error("#pragma implict=false\n" + src);
+			Assert.Equal(5, e.FileLine);
+			Assert.Equal("'foo'は定義されていません", e.Message);
+			Assert.Equal(4, Error(src, "implict=false").FileLine);
+			Compile(src, out int r, out CLib cc);
+			Assert.Equal(-1, r);
+		}
+
+		[Fact]
+		public void TypeMismatchIsAnError()
+		{
+			var e = Error("struct s { int x; } v;\nint main()\n{\n    int *p;\n    p = v;\n    return 0;\n}\n");
+			Assert.Equal(5, e.FileLine);
+			Assert.Equal("構造体の型が一致しません", e.Message);
+			Assert.Equal("'double'から'int *'へはキャストできません", Error("int main()\n{\n    int *p;\n    p = 2.5;\n}\n").Message);
+		}
+	}
+}
