@@ -130,6 +130,13 @@ namespace MCC.Tests
 		}
 
 		[Fact]
+		public void UnsignedCompareBranchesOnTheFlagsOfASubtraction()
+		{
+			Seq(Ok("unsigned int u, v;\nint main() { if (u < v + 1) return 1; return 0; }\n"),
+				" ldd <u+0", " pshs d", " ldd <v+0", " addd #$0001", " pshs d", " ldd 2,s", " subd ,s++", " leas 2,s", " lbhs");
+		}
+
+		[Fact]
 		public void SyntaxErrorGivesLineAndMessage()
 		{
 			var e = Error("int main()\n{\n    int a;\n    a = 1 +;\n    return a;\n}\n");

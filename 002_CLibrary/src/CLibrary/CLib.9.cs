@@ -459,11 +459,11 @@ namespace CLibrary {
 								}
 							}
 							val.Asm.Add( val2.Asm );
-							val.Asm.Add( " puls d" );
-							// Subtraction is done as negate-then-add, so the right operand is
-							// subtracted from the left one under it.
-							val.Asm.Add( " lbsr " + "_NEGD" );
-							val.Asm.Add( " addd ,s++" );
+							val.Asm.Add( " ldd 2,s" );
+							// The left operand under the right one is loaded and the right one is
+							// subtracted with subd, so the flags suit unsigned compares too.
+							val.Asm.Add( " subd ,s++" );
+							val.Asm.Add( " leas 2,s" );
 							val.Asm.Add( " pshs d" );
 							break;
 						case DType.Long:
