@@ -130,10 +130,12 @@ namespace MCC.Tests
 		}
 
 		[Fact]
-		public void UnsignedCompareBranchesOnTheFlagsOfASubtraction()
+		public void ComparesBranchOnTheFlagsOfASubtraction()
 		{
 			Seq(Ok("unsigned int u, v;\nint main() { if (u < v + 1) return 1; return 0; }\n"),
 				" ldd <u+0", " pshs d", " ldd <v+0", " addd #$0001", " pshs d", " ldd 2,s", " subd ,s++", " leas 2,s", " lbhs");
+			Seq(Ok("char p, q;\nint main() { if (p == q) return 1; return 0; }\n"),
+				" ldb <p+0", " clra", " pshs d", " ldb <q+0", " clra", " pshs d", " ldd 2,s", " subd ,s++", " leas 2,s", " lbne");
 		}
 
 		[Fact]

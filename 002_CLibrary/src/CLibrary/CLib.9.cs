@@ -449,7 +449,7 @@ namespace CLibrary {
 						case DType.Enum:
 							if ( isoptimize ) {
 								//val2はスタックには置かない - stdで格納するため
-								if ( val2.ExpType == Type.ConstExp || val2.Type == Type.Var ) {
+								if ( ( val2.ExpType == Type.ConstExp || val2.Type == Type.Var ) && val2.Asm.Count == 2 && val2.Asm[ 0 ].CommandEquals( "ld@d" ) ) {
 									val.Asm.Add( " puls d" );
 									val.Asm.Add( val2.Asm );
 									val.Asm.Add( " puls d" );
