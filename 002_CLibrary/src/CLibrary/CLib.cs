@@ -780,6 +780,8 @@ namespace CLibrary
             if (L.IsPointerOrArray() && R.IsPointerOrArray() && !L.Compare(R))
                 ErrAdd(exp.Line, ErrorCode.データ型不正, WARNING, WarningLevel2, string.Format(CMsg.PointerUnmatch, L.GetString(), R.GetString()).Replace("<-", "-"));
             Code.AddSubCode(ref L, ref R);
+            // A pointer minus a pointer is an int count of elements.
+            if (L.IsPointerOrArray() && R.IsPointerOrArray()) { L.Structure = new TokenList(); L.DataType = DType.Int; }
 
             L.Type = CLib.Type.Val;
             // The difference is divided by the element size. For example, pointers 6 bytes apart
