@@ -124,8 +124,8 @@ namespace MCC.Tests
 		public void ExpressionsOfCharIntLongFloatAndDouble()
 		{
 			string[] asm = Ok("char c = -3; unsigned char uc = 250; int i, *p, *q; long l; float f = 1.5; double d = 2.25;\n" +
-				"int main() { i = c + 1; i = q - p; i = i % 5 << 1; l = l * 2; f = f * 2.0; d = d / 3.0; return i > 3 && l < 10 || !c; }\n");
-			Seq(asm, " ldb #$FFFD", " stb <c+0", " ldd #$7F40", " ldd #$8010", " ldb <c+0", " sex", " subd ,s++", " ldx #2", " lbsr _DIVS16", " lbsr _MODS16",
+				"int main() { i = c + 1; i = q - p; i = i / 2; i = i % 5 << 1; l = l * 2; f = f * 2.0; d = d / 3.0; return i > 3 && l < 10 || !c; }\n");
+			Seq(asm, " ldb #$FFFD", " stb <c+0", " ldd #$7F40", " ldd #$8010", " ldb <c+0", " sex", " subd ,s++", " ldx #2", " lbsr _DIVS16", " ldx #$0002", " lbsr _DIVS16", " lbsr _MODS16",
 				" lbsr _MULS32", " lbsr _F32TO64", " ldd #$8000", " lbsr _MULF64", " lbsr _F64TO32", " ldd #$8040", " lbsr _DIVF64");
 		}
 

@@ -549,7 +549,7 @@ namespace CLibrary {
 					case DType.UInt:
 						if ( val2.ExpType == Type.ConstExp ) {
 							// Constant divisors 2 and 4 become shifts: lsra shifts in zeros for
-							// unsigned values, and asra keeps the sign for signed ones.
+							// unsigned values.
 							if ( val2.Value == 2 || val2.Value == 4 ) {
 								val.Asm.Add( " puls d" );
 								for ( int i = 0; i < val2.Value / 2; i++ ) {
@@ -569,17 +569,8 @@ namespace CLibrary {
 					case DType.Char:
 					case DType.Int:
 					case DType.Enum:
-						if ( val2.ExpType == Type.ConstExp ) {
-							if ( val2.Value == 2 || val2.Value == 4 ) {
-								val.Asm.Add( " puls d" );
-								for ( int i = 0; i < val2.Value / 2; i++ ) {
-									val.Asm.Add( " asra" );
-									val.Asm.Add( " rorb" );
-								}
-								val.Asm.Add( " pshs d" );
-								break;
-							}
-						}
+						// No shift for signed values: asra rounds a negative value down, while
+						// _DIVS16 and the folded constants round toward zero.
 						val.Asm.Add( val2.Asm );
 						val.Asm.Add( " puls x" );
 						val.Asm.Add( " puls d" );
