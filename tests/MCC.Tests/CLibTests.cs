@@ -44,7 +44,9 @@ namespace MCC.Tests
 		{
 			Compile(src, out int r, out CLib cc, option);
 			Assert.Equal(-2, r);
-			return cc.ErrorInformation.First(e => e.Type == -2);
+			var err = cc.ErrorInformation.First(e => e.Type == -2);
+			Assert.Equal(src.Split('\n')[err.FileLine - 1], cc.SourceText[err.Line]);
+			return err;
 		}
 
 		[Fact]
