@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using Common;
-using Common.Encode;
+using static Common.Encode;
 
 namespace CLibrary
 {
@@ -485,7 +485,7 @@ namespace CLibrary
                             // instead of unbounded recursion. The included lines reach Text under
                             // the same unit number, so they compile in the includer's translation
                             // unit.
-                            _PreProcess(FileUtility.ReadText(path, IsKanji ? Encoding.ShiftJIS : Encoding.Windows1252), path, unit, ++nest);
+                            _PreProcess(FileUtility.ReadText(path, IsKanji ? Encoding.SJIS : Encoding.ASCII), path, unit, ++nest);
                             clist = "";
                         }
                         catch (Exception e)
@@ -862,7 +862,7 @@ namespace CLibrary
             plist.Pos = 0;
             do
             {
-                SendMessage.Invoke(string.Format("compiling '{0}'...", UnitName[unitnum]));
+                SendMessage?.Invoke(string.Format("compiling '{0}'...", UnitName[unitnum]));
                 List.Clear();
                 // Tokens are collected until the Unit of their source line changes. This relies on
                 // Text being in unit order, which also means a unit with no tokens gets no listing

@@ -7,7 +7,7 @@ using Common;
 namespace CLibrary {
 	public partial class CLib {
 		#region ■ 6809
-		private class AsmCode09 : AsmCode {
+		private partial class AsmCode09 : AsmCode {
 
 			public override List<string> AsmSetInivals( VarInfo var ) {
 				var ret = new List<string>();
@@ -290,7 +290,7 @@ namespace CLibrary {
 					ret.Add( sv.Value + " proc" );
 					string s = " fcb ";
 					//日本語文字列を考慮
-					foreach ( byte b in Encode.Str2Bin( sv.Key, KanjiEnabled ? Encode.Encoding.Shift_JIS : Encode.Encoding.Latin1 ) ) {
+					foreach ( byte b in Encode.Str2Bin( sv.Key, KanjiEnabled ? Encode.Encoding.SJIS : Encode.Encoding.ASCII ) ) {
 
 						s += "$" + b.ToString( "x2" ) + ",";
 					}
@@ -449,7 +449,7 @@ namespace CLibrary {
 						case DType.Enum:
 							if ( isoptimize ) {
 								//val2はスタックには置かない - stdで格納するため
-								if ( val2.ExpType == Type.ConstExp || val2.Type == Type.Var ) {
+								if ( ( val2.ExpType == Type.ConstExp || val2.Type == Type.Var ) && val2.Asm.Count == 2 && val2.Asm[ 0 ].CommandEquals( "ld@d" ) ) {
 									val.Asm.Add( " puls d" );
 									val.Asm.Add( val2.Asm );
 									val.Asm.Add( " puls d" );
@@ -459,11 +459,11 @@ namespace CLibrary {
 								}
 							}
 							val.Asm.Add( val2.Asm );
-							val.Asm.Add( " puls d" );
-							// Subtraction is done as negate-then-add, so the right operand is
-							// subtracted from the left one under it.
-							val.Asm.Add( " lbsr " + "_NEGD" );
-							val.Asm.Add( " addd ,s++" );
+							val.Asm.Add( " ldd 2,s" );
+							// The left operand under the right one is loaded and the right one is
+							// subtracted with subd, so the flags suit unsigned compares too.
+							val.Asm.Add( " subd ,s++" );
+							val.Asm.Add( " leas 2,s" );
 							val.Asm.Add( " pshs d" );
 							break;
 						case DType.Long:
@@ -549,7 +549,7 @@ namespace CLibrary {
 					case DType.UInt:
 						if ( val2.ExpType == Type.ConstExp ) {
 							// Constant divisors 2 and 4 become shifts: lsra shifts in zeros for
-							// unsigned values, and asra keeps the sign for signed ones.
+							// unsigned values.
 							if ( val2.Value == 2 || val2.Value == 4 ) {
 								val.Asm.Add( " puls d" );
 								for ( int i = 0; i < val2.Value / 2; i++ ) {
@@ -569,17 +569,8 @@ namespace CLibrary {
 					case DType.Char:
 					case DType.Int:
 					case DType.Enum:
-						if ( val2.ExpType == Type.ConstExp ) {
-							if ( val2.Value == 2 || val2.Value == 4 ) {
-								val.Asm.Add( " puls d" );
-								for ( int i = 0; i < val2.Value / 2; i++ ) {
-									val.Asm.Add( " asra" );
-									val.Asm.Add( " rorb" );
-								}
-								val.Asm.Add( " pshs d" );
-								break;
-							}
-						}
+						// No shift for signed values: asra rounds a negative value down, while
+						// _DIVS16 and the folded constants round toward zero.
 						val.Asm.Add( val2.Asm );
 						val.Asm.Add( " puls x" );
 						val.Asm.Add( " puls d" );
