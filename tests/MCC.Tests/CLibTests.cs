@@ -20,7 +20,7 @@ namespace MCC.Tests
 		{
 			string d = TempDir(), fn = Path.Combine(d, "t.c");
 			File.WriteAllText(fn, src);
-			cc = new CLib { LibPath = d };
+			cc = new CLib { LibPath = d, SendMessage = _ => { } };
 			r = cc.Execute(File.ReadAllLines(fn), fn, out string[] asm, option);
 			return asm;
 		}
@@ -53,7 +53,7 @@ namespace MCC.Tests
 		public void ExecuteCompilesOneAndSeveralSources()
 		{
 			Seq(Ok("int main()\n{\n    return 3;\n}\n"), " lbsr main", " lib cint09.asm", "main proc", " ldd #$0003", " puls u,pc", " endp");
-			var cc = new CLib();
+			var cc = new CLib { SendMessage = _ => { } };
 			int r = cc.Execute(new[] { new[] { "int g = 7;" }, new[] { "extern int g;", "int main() { return g; }" } },
 				new[] { "a.c", "b.c" }, out string[] asm);
 			Assert.Equal(0, r);

@@ -862,7 +862,7 @@ namespace CLibrary
             plist.Pos = 0;
             do
             {
-                SendMessage?.Invoke(string.Format("compiling '{0}'...", UnitName[unitnum]));
+                SendMessage.Invoke(string.Format("compiling '{0}'...", UnitName[unitnum]));
                 List.Clear();
                 // Tokens are collected until the Unit of their source line changes. This relies on
                 // Text being in unit order, which also means a unit with no tokens gets no listing

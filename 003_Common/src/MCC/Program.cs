@@ -49,6 +49,7 @@ namespace MCC
 					return 0;}
 				path = Path.GetDirectoryName(Path.GetFullPath(inFile[0]));
 				string name = Path.Combine(path, Path.GetFileNameWithoutExtension(inFile[0]));
+				cc.LibPath = path;
 				cc.Defines = Defines;
 				cc.IsKanji = IsJ;
 				cc.EnableCallBack = true;
@@ -171,7 +172,7 @@ namespace MCC
 			string prevfile = "";
 			bool reassemble = false;
 			foreach (CLib.ErrorInfo ei in cc.ErrorInformation.OrderBy(e => e.Line).ToArray())
-			{	if (ei.Code == StatKey.REASM) 
+			{	if (ei.Code == CLib.ErrorCode.リンク不正) 
 					{reassemble = true; continue;}
 				if (ei.Type == -1 && ei.Level < wlvl)
 					continue;
@@ -185,7 +186,7 @@ namespace MCC
 				preidx = ei.Line;}
 			if (reassemble) Console.WriteLine("");
 			foreach (CLib.ErrorInfo ei in cc.ErrorInformation)
-			{	if (ei.Code != StatKey.REASM) 
+			{	if (ei.Code != CLib.ErrorCode.リンク不正) 
 					continue;
 				if (ei.Type == -1 && ei.Level < wlvl)
 					continue;
