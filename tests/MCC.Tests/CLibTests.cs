@@ -6,6 +6,7 @@ using Xunit;
 
 namespace MCC.Tests
 {
+	[Collection("CLib")]
 	public class CLibTests
 	{
 		static string TempDir()
