@@ -105,8 +105,10 @@ namespace MCC.Tests
 			Seq(asm, " ldd #$0001", " ldx #$86A0", " std <l+0", " stx <l+0+2", " leax s+0,pcr", " ldb #$0068", " stb 0,x", " ldb #$0000",
 				" stb 2,x", " leax __a+0,pcr", " ldd #$0004", " std 6,x", " leax s+0,pcr", " stx <m+0", " ldd #$0005", " ldb #$0006", " stb 2,x",
 				"main proc", " ldd #$0006", " lda #241", " andb #7", " lslb", " leax __a+0+4,pcr", " ldb [m+0,pcr]", " ldx #$0003",
-				" leax uu+0+2,pcr", "l equ _WORK+0", "m equ _WORK+4", "s equ _WORK+6", "__a equ _WORK+9", "q equ _WORK+17", "uu equ _WORK+20",
-				"bf equ _WORK+24", "_SSTACK equ _WORK+25");
+				" leax uu+0+2,pcr");
+			// Offsets from l: a run that used doubles before reserves 12 bytes at _WORK for the rest of the process.
+			int Off(string name) => int.Parse(asm.First(x => x.StartsWith(name + " equ _WORK+")).Split('+')[1]);
+			Assert.Equal(new[] { 4, 6, 9, 17, 20, 24, 25 }, new[] { "m", "s", "__a", "q", "uu", "bf", "_SSTACK" }.Select(n => Off(n) - Off("l")));
 		}
 
 		[Fact]
