@@ -139,19 +139,9 @@ _SLS16 proc
  rts
  endp
 
+* a left shift is the same for unsigned values
 _SLU16 proc
- cmpx #16
- bhs @zero
- leax ,x
- beq @done
-@loop lslb
- rola
- leax -1,x
- bne @loop
-@done rts
-@zero clra
- clrb
- rts
+ bra _SLS16
  endp
 
 *-----------------------------------------
@@ -586,23 +576,9 @@ _SLS32 proc
  rts
  endp
 
+* a left shift is the same for unsigned values
 _SLU32 proc
- cmpd #32
- bhs @zero
- tstb
- beq @done
-@loop lsl 3,x
- rol 2,x
- rol 1,x
- rol ,x
- decb
- bne @loop
-@done rts
-@zero clra
- clrb
- std ,x
- std 2,x
- rts
+ bra _SLS32
  endp
 
 _SRS32 proc
