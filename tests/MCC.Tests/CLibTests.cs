@@ -135,6 +135,23 @@ namespace MCC.Tests
 		}
 
 		[Fact]
+		public void FloatAndDoubleAsTruthValues()
+		{
+			Seq(Ok("float f, g; double d;\nint main() { if (f) return 1; return (f && !g) + (g || d); }\n"),
+				" tst ,s", " leas 4,s", " lbeq", " ldb ,s", " sex", " leas 4,s", " lbeq", " ldb ,s", " sex", " leas 4,s", " lbne",
+				" ldb ,s", " sex", " leas 8,s", " lbeq");
+		}
+
+		[Fact]
+		public void EscapedDoubleQuoteStaysInTheString()
+		{
+			Seq(Ok("char *s = \"a\\\"b\";\nint main() { return s[1]; }\n"), " fcb $61,$22,$62,0");
+			string fn = Path.Combine(TempDir(), "q.c");
+			File.WriteAllText(fn, "char *s = \"say \\\"hi\\\"\";\n");
+			Assert.Contains("char *s = \"say \\\"hi\\\"\";", new CLib().GetIncludedSource(fn, "", true, true));
+		}
+
+		[Fact]
 		public void ComparesBranchOnTheFlagsOfASubtraction()
 		{
 			Seq(Ok("unsigned int u, v;\nint main() { if (u < v + 1) return 1; return 0; }\n"),
@@ -149,6 +166,9 @@ namespace MCC.Tests
 			var e = Error("int main()\n{\n    int a;\n    a = 1 +;\n    return a;\n}\n");
 			Assert.Equal(4, e.FileLine);
 			Assert.Equal("式の構文が不正です(;)", e.Message);
+			Compile("int main()\n{\n#warning check this\n    int x;\n    x = 3 +;\n    return 0;\n}\n", out int r, out CLib cc);
+			Assert.Equal(new[] { 3, 5 }, cc.ErrorInformation.Select(x => x.FileLine));
+			Assert.Equal(3, Error("int main()\n{\n#error stop\n    return 0;\n}\n").FileLine);
 		}
 
 		[Fact]

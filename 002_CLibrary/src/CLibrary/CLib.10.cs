@@ -126,6 +126,20 @@ namespace CLibrary
 						val.Asm.Add( " lbne " + tlabel );
 					}
 					break;
+				case DType.Float:
+				case DType.Double:
+				case DType.LDouble:
+					// As in AddIfCode, the first byte is zero only for a zero value, and D keeps
+					// it for the false label.
+					val.Asm.Add( " ldb ,s" );
+					val.Asm.Add( " sex" );
+					val.Asm.Add( " lea@s @s+" + ((val.GetValueType()== DType.Float)?4:8).ToString() );
+					if ( op.Equals( "&&" ) ) {
+						val.Asm.Add( " lbeq " + flabel );
+					} else {
+						val.Asm.Add( " lbne " + tlabel );
+					}
+					break;
 				default:
 					throw new CException( string.Format( CMsg.ExpressionSyntaxError, val.Text ) , ErrorCode.式不正 );
 				}
@@ -144,6 +158,14 @@ namespace CLibrary
 				case DType.ULong:
 					val2.Asm.Add( " puls d,x" );
 					val2.Asm.Add( " lbsr _TST32" );
+					val2.Asm.Add( " lbeq " + flabel );
+					break;
+				case DType.Float:
+				case DType.Double:
+				case DType.LDouble:
+					val2.Asm.Add( " ldb ,s" );
+					val2.Asm.Add( " sex" );
+					val2.Asm.Add( " lea@s @s+" + ((val2.GetValueType()== DType.Float)?4:8).ToString() );
 					val2.Asm.Add( " lbeq " + flabel );
 					break;
 				default:

@@ -211,8 +211,9 @@ namespace CLibrary{
                 if (Regex.IsMatch(c.ToString(), @"[""]")) { //文字列
                     buff = "";
                     // Escape pairs are copied as backslash plus the next character, so an escaped
-                    // quote does not end the string. UnEscape then resolves them. A string with no
-                    // closing quote takes the rest of the line.
+                    // quote does not end the string. UnEscape then resolves them, and an escaped
+                    // double quote is reduced to '"' here. A string with no closing quote takes the
+                    // rest of the line.
                     while (p++ < text.Length - 1) {
                         if (text[p].Equals('\\') && p < text.Length - 2) {
                             buff += "\\" + text[p + 1];
@@ -224,7 +225,7 @@ namespace CLibrary{
                             buff += text[p];
                         }
                     }
-                    buff = Common.Encode.UnEscape(buff);
+                    buff = Common.Encode.UnEscape(buff).Replace("\\\"", "\"");
                     list.Add(buff, Type.String, line);
                     continue;
                 }

@@ -71,9 +71,9 @@ namespace CLibrary
                     {
                         case Type.String:
                             // String and char tokens hold unescaped text, so they are escaped
-                            // again and requoted. A char also escapes a single quote, so that '''
-                            // becomes '\''.
-                            sb.Append("\"" + Common.Encode.Escape(token.Text) + "\"");
+                            // again and requoted. A string also escapes a double quote, and a char a
+                            // single quote, so that ''' becomes '\''.
+                            sb.Append("\"" + Common.Encode.Escape(token.Text).Replace("\"", "\\\"") + "\"");
                             break;
                         case Type.Char:
                             sb.Append("'" + Common.Encode.Escape(token.Text).Replace("'", "\\'") + "'");

@@ -423,17 +423,13 @@ namespace CLibrary
                     }
                     else if (list.IsToken(Type.Error))
                     {
-                        // pos is advanced before the line is recorded, so #error and #warning are
-                        // reported at the line after the directive. #error then ends preprocessing
-                        // of this file right away with -2.
-                        pos++;
+                        // #error ends preprocessing of this file right away with -2.
                         TextAdd(clist, filename, pos, unit);
                         ErrAdd(Text.Count() - 1, ErrorCode.コンパイル不正, -2, -2, list.Text);
                         return -2;
                     }
                     else if (list.IsToken(Type.Warning))
                     {
-                        pos++;
                         TextAdd(clist, filename, pos, unit);
                         ErrAdd(Text.Count() - 1, ErrorCode.コンパイル不正, -1, 5, list.Text);
                         list.MoveNext();

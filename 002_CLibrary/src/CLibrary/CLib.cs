@@ -1,4 +1,4 @@
-using System;
+﻿using System;
 using System.Linq;
 using System.Text;
 using System.Collections.Generic;
@@ -583,11 +583,11 @@ namespace CLibrary
                         obj.Asm.Add(" lbsr _TST32");
                         obj.Asm.Add((comp ? " lbne " : " lbeq ") + label);
                         break;
-                    case DType.Double: case DType.LDouble:
-                        // The flags are set from the top byte of the value before the 8-byte
-                        // double is dropped from the stack.
+                    case DType.Float: case DType.Double: case DType.LDouble:
+                        // The flags are set from the top byte of the value before the 4-byte
+                        // float or 8-byte double is dropped from the stack.
                         obj.Asm.Add(" tst ,s");
-                        obj.Asm.Add(" leas 8,s");
+                        obj.Asm.Add(obj.GetValueType() == DType.Float ? " leas 4,s" : " leas 8,s");
                         obj.Asm.Add((comp ? " lbne " : " lbeq ") + label);
                         break;
                 }

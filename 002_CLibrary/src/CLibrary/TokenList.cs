@@ -61,7 +61,7 @@ public partial class CLib
 				if (i > start && _list[i].Line != _list[i - 1].Line) { text.Add(""); }
 				switch (_list[i].Type)
 				{
-					case Type.String: text[text.Count - 1] += "\"" + Common.Encode.Escape(_list[i].Text) + "\""; break;
+					case Type.String: text[text.Count - 1] += "\"" + Common.Encode.Escape(_list[i].Text).Replace("\"", "\\\"") + "\""; break;
 					case Type.Char: text[text.Count - 1] += "'" + Common.Encode.Escape(_list[i].Text).Replace("'", "\\'") + "'"; break;
 					case Type.Eol: break;
 					default: text[text.Count - 1] += _list[i].Text; break;
