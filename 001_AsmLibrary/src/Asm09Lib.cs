@@ -572,17 +572,7 @@ namespace AsmLibrary
                     continue;
                 }
 
-                string fileName;
-                if (this.Comment.Equals(""))
-                {
-                    fileName = this.Operand;
-                }
-                else
-                {
-                    // When the LIB line has a comment, its first word is taken as the file name
-                    // instead of the operand.
-                    fileName = this.Comment.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[0];
-                }
+                string fileName = this.Operand;
 
                 string path = this.GetFilePath(fileName, this.LibraryPath);
 
@@ -646,12 +636,12 @@ namespace AsmLibrary
                 {
                     foreach (var temp in this._GetSources(this.Operand, branch, semicomment, ++nest))
                     {
-                        dict.Add(temp.Key, temp.Value);
+                        dict[temp.Key] = temp.Value;
                     }
                 }
             }
 
-            dict.Add(Path.GetFileName(path), res);
+            dict[Path.GetFileName(path)] = res;
             return dict;
         }
 
@@ -2636,9 +2626,9 @@ namespace AsmLibrary
             }
 
             Table<string, string>[] pstack = this.paramstack.ToArray();
-            // ToArray lists the top of the stack first, so this loop checks the outermost
-            // expansion first and the outer binding wins when names clash.
-            for (int i = pstack.Count() - 1; i >= 0; i--)
+            // ToArray lists the top of the stack first, so this loop checks the innermost
+            // expansion first and the inner binding wins when names clash.
+            for (int i = 0; i < pstack.Count(); i++)
             {
                 if (pstack[i].ContainsKey(text))
                 {
@@ -3931,7 +3921,7 @@ namespace AsmLibrary
             {
                 if (this.IsP1)
                 {
-                    this.AddErrorInfo(WARNING, ERROR, ファイル処理不正, e.Message);
+                    this.AddErrorInfo(WARNING, ファイル処理不正, e.Message);
                 }
                 else
                 {
@@ -4375,7 +4365,7 @@ namespace AsmLibrary
             }
             catch (Exception e)
             {
-                this.AddErrorInfo(WARNING, ERROR, ファイル処理不正, e.Message);
+                this.AddErrorInfo(ERROR, ファイル処理不正, e.Message);
                 this.IsFileErr = true;
             }
 

@@ -49,6 +49,10 @@ namespace MCC.Tests
 			Assert.Equal(0x100E, asm.LabelInformation["SUB"]);
 			Assert.Empty(asm.ErrorInformation);
 			Assert.Contains(asm.AssembleList, l => l.Contains("100C  5678") && l.Contains("data"));
+			Assert.Equal(-1, asm.Execute(new[] { " ifp1", " lib none.asm", " endif" }, out _, true, false));
+			Assert.Contains(asm.ErrorInformation, e => e.Type == -1 && e.Code == 68 && e.Line == 1);
+			Assert.Equal(0, asm.Execute(new[] { "IN macro v", " lda #&v", " endm", "OUT macro v", " IN 5", " endm", " OUT 3" }, out bin, true, false));
+			Assert.Equal(new byte[] { 0x86, 0x05 }, bin);
 		}
 
 		[Theory]
@@ -91,7 +95,7 @@ namespace MCC.Tests
 		{
 			string dir = TempDir();
 			string main = Path.Combine(dir, "main.asm");
-			File.WriteAllLines(main, new[] { "* main", " lbsr sub ; call", " lib sub.asm" });
+			File.WriteAllLines(main, new[] { "* main", " lbsr sub ; call", " lib sub.asm ; library" });
 			var asm = new Asm09Lib();
 			string[] all = asm.GetIncludedSource(main, dir, false, true, false, false);
 			Assert.Contains(all, l => l.StartsWith("unused"));
@@ -104,6 +108,8 @@ namespace MCC.Tests
 			Assert.Equal(2, sources.Count);
 			Assert.Contains(sources["main.asm"], l => l.Contains("bsr       sub") && !l.Contains("lbsr"));
 			Assert.Contains("unused    proc", sources["sub.asm"]);
+			File.WriteAllLines(Path.Combine(dir, "both.asm"), new[] { " lib main.asm", " lib sub.asm" });
+			Assert.Equal(3, asm.GetSources(Path.Combine(dir, "both.asm"), dir, true, 0, false).Count);
 		}
 
 		[Fact]
