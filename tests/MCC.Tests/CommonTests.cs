@@ -20,6 +20,7 @@ namespace MCC.Tests
 			Assert.Equal("é", Encode.Bin2Str(new byte[] { 0xE9 }, Encode.Encoding.ASCII));
 			Assert.Equal("a\\\\b\\n\\t", Encode.Escape("a\\b\n\t"));
 			Assert.Equal("a\\b\n\t\0", Encode.UnEscape("a\\\\b\\n\\t\\0"));
+			Assert.Equal("\\\t\\\n", Encode.UnEscape(Encode.Escape("\\\t\\\n")));
 		}
 
 		[Fact]

@@ -65,15 +65,15 @@ namespace Common
 			return s;
 		}
 		/// <summary>
-		/// A match preceded by a backslash is left alone. idx++ skips the second character of the
-		/// two-character escape.
+		/// A match preceded by an odd run of backslashes is the second half of a doubled backslash
+		/// and is left alone. idx++ skips the second character of the two-character escape.
 		/// </summary>
 		public static string UnEscape(string s)
 		{	
 			foreach (KeyValuePair<string, string> item in esc)
 			{	StringBuilder work = new StringBuilder();
 				for (int idx=0; idx < s.Length; idx++)
-				{	if (s.Substring(idx).StartsWith(item.Value) && !(idx > 0 && s[idx-1].Equals('\\'))) 
+				{	if (s.Substring(idx).StartsWith(item.Value) && (idx - s.Substring(0, idx).TrimEnd('\\').Length) % 2 == 0) 
 						{work.Append(item.Key); idx++;}
 					else work.Append(s[idx]);}
 				s = work.ToString();}
