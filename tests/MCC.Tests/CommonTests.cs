@@ -78,6 +78,12 @@ namespace MCC.Tests
 			Assert.Equal(":020000040200F8", File.ReadAllLines(f)[0]);
 			Assert.Equal(data, FileUtility.ReadIntelHex(f, ref start, ref entry));
 			Assert.Equal((0x2000000, 0x2000010), (start, entry));
+			File.WriteAllLines(f, new[] { ":04000005000123458E", ":02100000AABB89", ":00000001FF" });
+			Assert.Equal(new byte[] { 0xAA, 0xBB }, FileUtility.ReadIntelHex(f, ref start, ref entry));
+			Assert.Equal((0x1000, 0x12345), (start, entry));
+			File.WriteAllLines(f, new[] { ":040000031000234581", ":02100000AABB89", ":00000001FF" });
+			FileUtility.ReadIntelHex(f, ref start, ref entry);
+			Assert.Equal((0x1000, 0x12345), (start, entry));
 
 			File.WriteAllLines(f, new[] { ":0210000001020A" });
 			Assert.Throws<ArithmeticException>(() => FileUtility.ReadIntelHex(f, ref start, ref entry));

@@ -63,7 +63,7 @@ namespace Common
                     try
                     {
                         // ヘッダ行は「S」起算
-                        if (!line[0].Equals('S') || line.Length < 10)
+                        if (line.Length < 10 || !line[0].Equals('S'))
                         {
                             throw new System.FormatException("Bad File Format");
                         }
@@ -320,7 +320,7 @@ namespace Common
                     try
                     {
                         // ヘッダ行は「:」起算
-                        if (!line[0].Equals(':') || line.Length < 11)
+                        if (line.Length < 11 || !line[0].Equals(':'))
                         {
                             throw new System.FormatException("Bad File Format");
                         }
@@ -372,12 +372,13 @@ namespace Common
                                 break;
                             case "03": // スタートセグメントアドレスレコード
                                 CheckSegR(line, rectype);
-                                addrhigh = int.Parse(line.Substring(9, 4), System.Globalization.NumberStyles.HexNumber);
-                                addrhigh = addrhigh * 16;
-                                addr = int.Parse(line.Substring(13, 4), System.Globalization.NumberStyles.HexNumber);
-                                entry = addrhigh + addr;
+                                // The entry's segment and offset go into locals, so the data base
+                                // address (addrhigh) and addr are left as they were.
+                                int seg = int.Parse(line.Substring(9, 4), System.Globalization.NumberStyles.HexNumber);
+                                int ofs = int.Parse(line.Substring(13, 4), System.Globalization.NumberStyles.HexNumber);
+                                entry = seg * 16 + ofs;
                                 // 7 = count 04 + type 03.
-                                sum = 7 + (addrhigh / 16 >> 8) + addrhigh / 16 + (addr >> 8) + addr;
+                                sum = 7 + (seg >> 8) + seg + (ofs >> 8) + ofs;
                                 break;
                             case "04": // 拡張リニアアドレスレコード
                                 CheckSegR(line, rectype);
@@ -390,11 +391,11 @@ namespace Common
                                 break;
                             case "05": // スタートリニアアドレスレコード
                                 CheckSegR(line, rectype);
-                                addrhigh = int.Parse(line.Substring(9, 4), System.Globalization.NumberStyles.HexNumber);
-                                addr = int.Parse(line.Substring(13, 4), System.Globalization.NumberStyles.HexNumber);
-                                entry = addrhigh * 65536 + addr;
+                                int high = int.Parse(line.Substring(9, 4), System.Globalization.NumberStyles.HexNumber);
+                                int low = int.Parse(line.Substring(13, 4), System.Globalization.NumberStyles.HexNumber);
+                                entry = high * 65536 + low;
                                 // 9 = count 04 + type 05.
-                                sum = 9 + (addrhigh >> 8) + addrhigh + (addr >> 8) + addr;
+                                sum = 9 + (high >> 8) + high + (low >> 8) + low;
                                 break;
                             default:
                                 throw new System.NotSupportedException("NotSupportedRecord");
@@ -421,9 +422,10 @@ namespace Common
                 {
                     // The writer marks entry == start with ":0000000000". That record leaves addr
                     // 0, reccnt 0 and sum (Byte)(~0 + 1) = 0, so it lands here and entry becomes
-                    // start. A zero-length record carrying an address lands in the else branch
-                    // instead, which returns that address as the entry.
-                    if (addr == 0 && sum == 0 && reccnt == 0)
+                    // start, as does a last record that holds data. A zero-length record carrying
+                    // an address lands in the else branch instead, which returns that address as
+                    // the entry.
+                    if (reccnt != 0 || addr == 0 && sum == 0)
                     {
                         entry = start;
                     }
@@ -566,7 +568,9 @@ namespace Common
                 //
                 // Start Linear Address レコード
                 //
-                if (entry > 65535)
+                // An entry of 0 with another start is written here too (segment 0, offset 0), since
+                // the zero-length record below would read back as the start.
+                if (entry > 65535 || entry == 0 && start != 0)
                 {
                     s = ":040000";
                     if (entry < 1048576)
@@ -589,7 +593,7 @@ namespace Common
                 }
                 else
                 {
-                    // An entry of 0xFFFF or below goes into the address field of a zero-length
+                    // An entry from 1 to 0xFFFF goes into the address field of a zero-length
                     // data record, which the reader returns as the entry.
                     sum = (entry >> 8) + entry;
                     s = ":00" + ((UInt16)entry).ToString("X4") + "00" + ((Byte)(~sum + 1)).ToString("X2");
