@@ -156,7 +156,7 @@ namespace MCC
 			try{
 				if (adrs.StartsWith("$")) adrs = adrs.Substring(1);
 				else if (adrs.ToUpper().StartsWith("&H") || adrs.ToUpper().StartsWith("0X")) adrs = adrs.Substring(2);
-				addr = Convert.ToInt16(adrs, 16);} 
+				addr = Convert.ToUInt16(adrs, 16);} 
 			catch {throw new Exception(string.Format("アドレスの指定が誤っています。({0})", adrs));}
 			return addr;
 		}
