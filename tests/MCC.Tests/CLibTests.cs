@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using CLibrary;
@@ -59,6 +60,8 @@ namespace MCC.Tests
 				new[] { "a.c", "b.c" }, out string[] asm);
 			Assert.Equal(0, r);
 			Seq(asm, " ldd #$0007", " std <g+0", "*翻訳単位'a.c'", "*翻訳単位'b.c'", "main proc", " ldd <g+0", "g equ _WORK+");
+			cc.Execute(new[] { new[] { "extern int g;", "int main() { return g; }" }, new[] { "int g = 7;" } }, new[] { "a.c", "b.c" }, out asm);
+			Seq(asm, " ldd #$0007", " std <g+0", "main proc", " ldd <g+0", "g equ _WORK+");
 		}
 
 		[Fact]
@@ -93,6 +96,9 @@ namespace MCC.Tests
 			Seq(Ok("#include \"my.h\"\n#define ADD(a, b) ((a) + (b))\n#if TEN > 5\nint x = SQR(3);\n#elif 1\nint x = 1;\n#else\nint x = 2;\n#endif\n" +
 				"#ifdef NOPE\nint y = 1;\n#else\nint y = ADD(TEN, 2);\n#endif\n#ifndef TEN\n#error no\n#endif\nint main() { return x + y; }\n"),
 				" ldd #$0009", " std <x+0", " ldd #$000C", " std <y+0");
+			// Sibling includes do not nest; F() takes no arguments.
+			Seq(Compile(string.Concat(Enumerable.Repeat("#include \"my.h\"\n", 300)) + "#define F() 4\nint main() { return F() + TEN; }\n", out _, out _),
+				" ldd #$000E");
 		}
 
 		[Fact]
@@ -132,6 +138,11 @@ namespace MCC.Tests
 				"int main() { i = c + 1; i = q - p; i = i / 2; i = i % 5 << 1; l = l * 2; f = f * 2.0; d = d / 3.0; return i > 3 && l < 10 || !c; }\n");
 			Seq(asm, " ldb #$FFFD", " stb <c+0", " ldd #$7F40", " ldd #$8010", " ldb <c+0", " sex", " subd ,s++", " ldx #2", " lbsr _DIVS16", " ldx #$0002", " lbsr _DIVS16", " lbsr _MODS16",
 				" lbsr _MULS32", " lbsr _F32TO64", " ldd #$8000", " lbsr _MULF64", " lbsr _F64TO32", " ldd #$8040", " lbsr _DIVF64");
+			Seq(Ok("int main() { return 1 ? 10 : 0 ? 20 : 30; }\n"), " ldd #$000A");
+			var culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");	// a comma as decimal separator
+			try { Seq(Ok("int main() { return (int)1e2 + (int)(2.5 * 2.0) + (int)1.5e1 + sizeof(40000U); }\n"), " ldd #$007A"); }
+			finally { CultureInfo.CurrentCulture = culture; }
 		}
 
 		[Fact]
@@ -158,6 +169,7 @@ namespace MCC.Tests
 				" ldd <u+0", " pshs d", " ldd <v+0", " addd #$0001", " pshs d", " ldd 2,s", " subd ,s++", " leas 2,s", " lbhs");
 			Seq(Ok("char p, q;\nint main() { if (p == q) return 1; return 0; }\n"),
 				" ldb <p+0", " clra", " pshs d", " ldb <q+0", " clra", " pshs d", " ldd 2,s", " subd ,s++", " leas 2,s", " lbne");
+			Seq(Ok("int a;\nint main() { return a < -3; }\n"), " ldx #$FFFD");
 		}
 
 		[Fact]

@@ -288,18 +288,18 @@ namespace CLibrary{
                 // The exponent form must be tried before the plain decimal-point forms, or "1.5e3"
                 // would stop at "1.5". Both float rules come before the integer rule so "1.5" is
                 // not read as the integer 1.
-                if ((mt = Regex.Match(text.Substring(p), @"^[0-9]*\.[0-9]+[Ee][-|+]?[0-9]+")).Success) { //浮動小数点型
+                if ((mt = Regex.Match(text.Substring(p), @"^([0-9]*\.[0-9]+|[0-9]+\.?)[Ee][-|+]?[0-9]+")).Success) { //浮動小数点型
                     p += mt.Value.Length;
                     // The AsFloat option chooses whether an unsuffixed literal is typed float or
                     // double. A suffix read by FLSuffix overrides this.
-                    list.Add(mt.Value, Type.Val, AsFloat ? DType.Float : DType.Double, double.Parse(mt.Value, System.Globalization.NumberStyles.Float), line, "");
+                    list.Add(mt.Value, Type.Val, AsFloat ? DType.Float : DType.Double, double.Parse(mt.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture), line, "");
                     FLSuffix(text, ref p, ref list);
                     continue;
                 }
                 if ((mt = Regex.Match(text.Substring(p), @"^[0-9]*\.[0-9]+")).Success 
                     || (mt = Regex.Match(text.Substring(p), @"^[0-9]+\.[0-9]*")).Success) { //浮動小数点型
                     p += mt.Value.Length;
-                    list.Add(mt.Value, Type.Val, AsFloat ? DType.Float : DType.Double, double.Parse(mt.Value), line, "");
+                    list.Add(mt.Value, Type.Val, AsFloat ? DType.Float : DType.Double, double.Parse(mt.Value, System.Globalization.CultureInfo.InvariantCulture), line, "");
                     FLSuffix(text, ref p, ref list);
                     continue;
                 }
@@ -569,9 +569,9 @@ namespace CLibrary{
             while (Regex.IsMatch(text.Substring(p), @"^[ULul]") && !num.ToUpper().Contains(text[p].ToString().ToUpper())) {
                 num += text[p++].ToString();
             }
-            // With U, Int becomes UInt and any other type becomes ULong.
+            // With U, Int or UInt gives UInt and Long or ULong gives ULong.
             if (num.ToUpper().Contains("U")) {
-                list[list.Count() - 1].DataType = list[list.Count() - 1].DataType == DType.Int ? DType.UInt : DType.ULong;
+                list[list.Count() - 1].DataType = list[list.Count() - 1].DataType == DType.Int || list[list.Count() - 1].DataType == DType.UInt ? DType.UInt : DType.ULong;
             }
             // L is applied after U. Int becomes Long, while UInt or Long becomes ULong. So 5UL
             // goes Int to UInt to ULong.

@@ -282,13 +282,14 @@ namespace CLibrary
                                 ErrAdd(Text.Count() - 1, ErrorCode.マクロ不正, -1, 3, string.Format(CMsg.DefineReplaced, macro));
                             }
                             DeleteDefine(macro);
-                            int num = 0;
+                            int num = -1;
                             Dictionary<string, int> macroparam = new Dictionary<string, int>();
                             // The parameter list is read only when the token right after the name
                             // is a left paren. Since LineAnalysis keeps blanks as tokens, "#define
                             // F (x)" is an object-like macro whose body starts with "(x)".
                             if (list[++list.Pos].Type == Type.LParen)
                             {
+                                num = 0;
                                 list.MoveNext();
                                 while (list.IsToken(Type.Identifier))
                                 {
@@ -318,10 +319,9 @@ namespace CLibrary
                                 }
                                 list.MoveNext();
                             }
-                            // MacroTable stores the parameter count. A value of 0 marks an
-                            // object-like macro, and also a function-like macro declared with "()"
-                            // and no parameters; DeployDefine treats both the same way and never
-                            // looks for an argument list.
+                            // MacroTable stores the parameter count. A value of -1 marks an
+                            // object-like macro, for which DeployDefine never looks for an
+                            // argument list; a function-like macro declared with "()" has 0.
                             MacroTable.Add(macro, num);
                             // 引数のラベル化
                             TokenList macrolist = new TokenList();
@@ -481,7 +481,7 @@ namespace CLibrary
                             // instead of unbounded recursion. The included lines reach Text under
                             // the same unit number, so they compile in the includer's translation
                             // unit.
-                            _PreProcess(FileUtility.ReadText(path, IsKanji ? Encoding.SJIS : Encoding.ASCII), path, unit, ++nest);
+                            _PreProcess(FileUtility.ReadText(path, IsKanji ? Encoding.SJIS : Encoding.ASCII), path, unit, nest + 1);
                             clist = "";
                         }
                         catch (Exception e)
@@ -540,7 +540,7 @@ namespace CLibrary
                 list.Pos = i;
                 // A function-like macro name with no following "(" is copied as is, so that the
                 // name can still be used without being called.
-                if (MacroTable[list[i].Text] > 0)
+                if (MacroTable[list[i].Text] >= 0)
                 {
                     int no = 0;
                     list.MoveNext();

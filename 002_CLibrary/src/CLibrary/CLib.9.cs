@@ -703,7 +703,7 @@ namespace CLibrary {
 							val.Asm.Add( " puls d" );
 							// A constant right operand is loaded as an immediate into X, so it
 							// needs no stack slot.
-							val.Asm.Add( string.Format( " ldx #${0}", ( (int)val2.Value ).ToString( "X4" ) ) );
+							val.Asm.Add( string.Format( " ldx #${0}", ( (int)val2.Value & 0xFFFF ).ToString( "X4" ) ) );
 							val.Asm.Add( " lbsr " + func );
 							val.Asm.Add( " pshs d" );
 							break;

@@ -261,6 +261,7 @@ namespace CLibrary
                         {
                             prev.Used = true;
                         }
+                        vi.Used = prev.Used;
                         // The initialized definition replaces the earlier entry, so its initial
                         // values are the ones emitted.
                         if (vi.Inivals.Count > 0)
@@ -428,10 +429,10 @@ namespace CLibrary
                         code.Add(AsmLines.Next().Text);
                         AsmLines.Pos += 2;
                     }
-                    else if (AsmLines.CommandEquals("lea@y") && AsmLines.Next().IsMatch("lea@x @x.*"))
+                    else if (AsmLines.CommandEquals("lea@y") && AsmLines.Next().Equals("tfr y,x") && AsmLines.Next(2).IsMatch("lea@x @x.*"))
                     {
-                        // This reads the line two ahead, not the one matched by Next(). That line
-                        // is consumed by Pos += 2.
+                        // lea@y X, tfr y,x and lea@x @x+n become lea@x X+n; all three lines are
+                        // consumed by Pos += 2.
                         code.Add(" lea@x " + AsmLines.Operand + (AsmLines[AsmLines.Pos + 2].Operand.Equals("@x") ? "" : AsmLines[AsmLines.Pos + 2].Operand.Substring(2)) + AsmLines.Suffix);
                         AsmLines.Pos += 2;
                     }

@@ -24,7 +24,7 @@ namespace CLibrary
                     // Each predefined name expands to one int constant token holding its value.
                     List.Add(kv.Value.ToString(), Type.Val, DType.Int, kv.Value, 0);
                     DefineTable.Add(kv.Key, List);
-                    MacroTable.Add(kv.Key, 0);
+                    MacroTable.Add(kv.Key, -1);
                 }
                 _PreProcess(ctext[i], filename[i], i, 0);
             }

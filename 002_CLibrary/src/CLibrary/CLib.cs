@@ -99,8 +99,9 @@ namespace CLibrary
             return left;
         }
         /// <summary>
-        /// The middle and last operands are parsed at logical-or level. An assignment or a nested
-        /// unparenthesised conditional inside a branch is therefore not taken at this level.
+        /// The middle operand is parsed at logical-or level, so an assignment or an unparenthesised
+        /// conditional there is not taken. The last operand may be a conditional again, so
+        /// a ? b : c ? d : e groups as a ? b : (c ? d : e).
         /// </summary>
         private TokenTree GetExpIif(ref TokenList list)
         {
@@ -115,7 +116,7 @@ namespace CLibrary
                 if (!list.IsToken(Type.Colon))
                     throw new CException(CMsg.WithoutColon, ErrorCode.式不正);
                 list.MoveNext();
-                root.Node.Add(GetExpLogicalOr(ref list));
+                root.Node.Add(GetExpIif(ref list));
                 cond = root;
             }
             return cond;
