@@ -570,7 +570,7 @@ public partial class CLib
 		}
 		public AsmText Current() {if (Pos >= _list.Count) { return new AsmText();} return _list[Pos];}
 		public AsmText Next() { return Next(1); }
-		public AsmText Next(int n) { if (Pos + n >= _list.Count - 1) { return new AsmText(); } return _list[Pos + n]; }
+		public AsmText Next(int n) { if (Pos + n > _list.Count - 1) { return new AsmText(); } return _list[Pos + n]; }
 		public void Clear() { _list.Clear(); }
 		public List<string> ToList() { List<string> list = new List<string>();_list.ForEach(s => { list.Add(s.Text); });return list; }
 		public string[] ToArray() { return ToList().ToArray(); }

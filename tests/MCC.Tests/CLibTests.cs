@@ -93,6 +93,9 @@ namespace MCC.Tests
 			Seq(Ok("#include \"my.h\"\n#define ADD(a, b) ((a) + (b))\n#if TEN > 5\nint x = SQR(3);\n#elif 1\nint x = 1;\n#else\nint x = 2;\n#endif\n" +
 				"#ifdef NOPE\nint y = 1;\n#else\nint y = ADD(TEN, 2);\n#endif\n#ifndef TEN\n#error no\n#endif\nint main() { return x + y; }\n"),
 				" ldd #$0009", " std <x+0", " ldd #$000C", " std <y+0");
+			// & and | in #if; an #elif inside a skipped block stays off.
+			Seq(Ok("#if (6 & 3) == 2 && (4 | 1) == 5\nint x = 1;\n#endif\n#if 0\n#if 0\n#elif 1\nint x = 2;\n#endif\n#endif\nint main() { return x; }\n"),
+				" ldd #$0001", " std <x+0");
 		}
 
 		[Fact]
@@ -109,6 +112,13 @@ namespace MCC.Tests
 			// Offsets from l: a run that used doubles before reserves 12 bytes at _WORK for the rest of the process.
 			int Off(string name) => int.Parse(asm.First(x => x.StartsWith(name + " equ _WORK+")).Split('+')[1]);
 			Assert.Equal(new[] { 4, 6, 9, 17, 20, 24, 25 }, new[] { "m", "s", "__a", "q", "uu", "bf", "_SSTACK" }.Select(n => Off(n) - Off("l")));
+			// A bit-field initializer pushes nothing that stays; a union is as big as its largest member.
+			string[] bits = Ok("struct b { unsigned f : 3; int i; } g = {5, 7};\nunion u { int i; unsigned f : 3; };\nunion v { unsigned f : 3; int i; };\n" +
+				"int main() { return g.i + sizeof(union u) * 10 + sizeof(union v); }\n");
+			Seq(bits, " ldd #$0005", " lda #248", " ldd #$0007", " addd #$0014", " addd #$0002");
+			Assert.DoesNotContain(bits, x => x.StartsWith(" pshs d"));
+			// An array parameter takes the 2 bytes of a pointer.
+			Seq(Ok("int f(int a[3], int b) { return a[1] + b; }\nint main() { int x[3]; return f(x, 1); }\n"), "f proc", " addd 6,u");
 		}
 
 		[Fact]
@@ -123,6 +133,7 @@ namespace MCC.Tests
 				" lblt _l000007", " cmpd #$0001", " lbeq _sw000010_1", " cmpd #$0014", " lbeq _sw000010_20", " lbra _sw000010_default",
 				" ldd #$0002", " lbra _l000011", " ldd #$0003", " lbra _l000011", "_sw000010_default equ *", " ldd #$0004", "_l000011 equ *",
 				" subd #$0003", " lbeq _l000012", " lbra _l000013", "_l000012 equ *", " ldd -4,u", "_l000013 equ *", " clra", " endp");
+			Seq(Ok("int f(int n) { switch (n) { case -5: return 1; } return 0; }\nint main() { return f(-5); }\n"), " cmpd #$FFFB", " lbeq _sw000000_65531");
 		}
 
 		[Fact]
@@ -132,6 +143,8 @@ namespace MCC.Tests
 				"int main() { i = c + 1; i = q - p; i = i / 2; i = i % 5 << 1; l = l * 2; f = f * 2.0; d = d / 3.0; return i > 3 && l < 10 || !c; }\n");
 			Seq(asm, " ldb #$FFFD", " stb <c+0", " ldd #$7F40", " ldd #$8010", " ldb <c+0", " sex", " subd ,s++", " ldx #2", " lbsr _DIVS16", " ldx #$0002", " lbsr _DIVS16", " lbsr _MODS16",
 				" lbsr _MULS32", " lbsr _F32TO64", " ldd #$8000", " lbsr _MULF64", " lbsr _F64TO32", " ldd #$8040", " lbsr _DIVF64");
+			// *a of an int array reads its first element; a call through a struct member passes the long as an int.
+			Seq(Ok("int x[3];\nstruct s { int (*fp)(int); } v;\nlong l;\nint main() { return *x + v.fp(l); }\n"), " ldd <x+0", " jsr ,x");
 		}
 
 		[Fact]
@@ -158,6 +171,8 @@ namespace MCC.Tests
 				" ldd <u+0", " pshs d", " ldd <v+0", " addd #$0001", " pshs d", " ldd 2,s", " subd ,s++", " leas 2,s", " lbhs");
 			Seq(Ok("char p, q;\nint main() { if (p == q) return 1; return 0; }\n"),
 				" ldb <p+0", " clra", " pshs d", " ldb <q+0", " clra", " pshs d", " ldd 2,s", " subd ,s++", " leas 2,s", " lbne");
+			// Constant compares: an L suffix keeps a literal signed; unsigned longs past the int range.
+			Seq(Ok("int main() { return (70000L > -1) + (40000L > -1) * 2 + (4000000000UL > 3000000000UL) * 4; }\n"), " ldd #$0007");
 		}
 
 		[Fact]
@@ -190,6 +205,7 @@ namespace MCC.Tests
 			Assert.Equal(5, e.FileLine);
 			Assert.Equal("構造体の型が一致しません", e.Message);
 			Assert.Equal("'double'から'int *'へはキャストできません", Error("int main()\n{\n    int *p;\n    p = 2.5;\n}\n").Message);
+			Assert.Equal("'p'の型が前の宣言と一致しません('int *', 'int')", Error("int *p;\nint p;\n").Message);
 		}
 	}
 }

@@ -436,7 +436,12 @@ namespace CLibrary
 					if ( exp.Node.Count==1 && exp.Node[ 0 ].Type==Type.Var ) {
 						VarInfo v=IdTable[ val.Text ].ToVar();
 						val.Asm.Clear();
-						val.Asm.Add( string.Format( " ld@d [{0}]" , Code.GetVarOperand( v ) ) );
+						// An array is read directly; a pointer through memory-indirect addressing.
+						if ( v.IsArray() ) {
+							val.Asm.Add( " ld@d " + Code.GetVarOperand( v ) );
+						} else {
+							val.Asm.Add( string.Format( " ld@d [{0}]" , Code.GetVarOperand( v ) ) );
+						}
 						val.Asm.Add( " pshs d" );
 					} else {
 						val.Asm.Add( " puls x" );

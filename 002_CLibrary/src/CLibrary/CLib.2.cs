@@ -167,7 +167,7 @@ namespace CLibrary
         private string GetCompareFunc(ref CalcObj val, CalcObj val2, String op)
         {
             // Types in this list use the _bgt/_blt/_bge/_ble family and compare the values
-            // directly. Every other type compares the values truncated to int and uses
+            // directly. Every other type compares the values truncated to long and uses
             // _bhi/_blo/_bhs/_bls.
             DType type = val.GetValueType();
             bool isFloat = type.Equals(DType.Char)
@@ -192,28 +192,28 @@ namespace CLibrary
                     if (isFloat)
                         return (val.Value = val.Value > val2.Value ? 1 : 0) == 0 ? "_bgt" : "_bgt";
 
-                    return (val.Value = (int)val.Value > (int)val2.Value ? 1 : 0) == 0 ?
+                    return (val.Value = (long)val.Value > (long)val2.Value ? 1 : 0) == 0 ?
                         "_bhi" : "_bhi";
 
                 case "<":
                     if (isFloat)
                         return (val.Value = val.Value < val2.Value ? 1 : 0) == 0 ? "_blt" : "_blt";
 
-                    return (val.Value = (int)val.Value < (int)val2.Value ? 1 : 0) == 0 ?
+                    return (val.Value = (long)val.Value < (long)val2.Value ? 1 : 0) == 0 ?
                         "_blo" : "_blo";
 
                 case ">=":
                     if (isFloat)
                         return (val.Value = val.Value >= val2.Value ? 1 : 0) == 0 ? "_bge" : "_bge";
 
-                    return (val.Value = (int)val.Value >= (int)val2.Value ? 1 : 0) == 0 ?
+                    return (val.Value = (long)val.Value >= (long)val2.Value ? 1 : 0) == 0 ?
                         "_bhs" : "_bhs";
 
                 case "<=":
                     if (isFloat)
                         return (val.Value = val.Value <= val2.Value ? 1 : 0) == 0 ? "_ble" : "_ble";
 
-                    return (val.Value = (int)val.Value <= (int)val2.Value ? 1 : 0) == 0 ?
+                    return (val.Value = (long)val.Value <= (long)val2.Value ? 1 : 0) == 0 ?
                         "_bls" : "_bls";
 
                 // An operator other than the six comparisons is a syntax error, reported with the
@@ -864,6 +864,8 @@ namespace CLibrary
                     val.DataType = i.DataType;
                     val.Tagkey = i.Tagkey;
                     val.Const = i.Const;
+                    val.Omit = i.Omit;
+                    val.Param = i.Param;
                     val.ExpType = Type.VarExp;
 
                     val.Structure = i.Structure;

@@ -263,9 +263,7 @@ namespace CLibrary
         private int CalcOr(ref TokenList list)
         {
             int result = CalcXor(ref list);
-            // The token text is "&" here while CalcAnd also matches "&" (as Compare), so the token
-            // type decides which level consumes the operator; the text alone does not.
-            while (list.IsToken(Type.Logical, "&"))
+            while (list.IsToken(Type.Logical, "|"))
             {
                 list.MoveNext();
                 result |= CalcXor(ref list);
@@ -293,7 +291,7 @@ namespace CLibrary
         private int CalcAnd(ref TokenList list)
         {
             int result = CalcEqual(ref list);
-            while (list.IsToken(Type.Compare, "&"))
+            while (list.IsToken(Type.Logical, "&"))
             {
                 list.MoveNext();
                 result &= CalcEqual(ref list);

@@ -573,10 +573,10 @@ namespace CLibrary{
             if (num.ToUpper().Contains("U")) {
                 list[list.Count() - 1].DataType = list[list.Count() - 1].DataType == DType.Int ? DType.UInt : DType.ULong;
             }
-            // L is applied after U. Int becomes Long, while UInt or Long becomes ULong. So 5UL
+            // L is applied after U. Without U it gives Long, after U it gives ULong. So 5UL
             // goes Int to UInt to ULong.
             if (num.ToUpper().Contains("L") && list[list.Count() - 1].DataType != DType.ULong) {
-                list[list.Count() - 1].DataType = list[list.Count() - 1].DataType == DType.Int ? DType.Long : DType.ULong;
+                list[list.Count() - 1].DataType = !num.ToUpper().Contains("U") ? DType.Long : DType.ULong;
             }
             // The suffix is appended to the token text so that the original spelling is kept.
             list[list.Count() - 1].Text += num;

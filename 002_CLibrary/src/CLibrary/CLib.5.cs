@@ -543,7 +543,7 @@ namespace CLibrary
                     }
                     // An earlier array with no size takes the size of the new declaration before
                     // the two are compared.
-                    if (nv.Structure[0].Value==0)
+                    if (nv.IsArray() && nv.Structure[0].Value==0)
                     {
                         nv.Structure[0].Text=var.Structure[0].Text;
                         nv.Structure[0].Value=var.Structure[0].Value;

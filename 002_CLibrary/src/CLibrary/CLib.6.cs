@@ -128,7 +128,7 @@ namespace CLibrary {
                                     if (!id.Name.Equals("") && id.BitWidth == 0) throw new CException(string.Format(CMsg.VarSizeZero, id.Name), ErrorCode.文法不正);
 
                                     if (dtype == DType.Union) {
-                                        offset = 0;
+                                        if (offset < 1) offset = 1;
                                         bit = 0;
                                     } else if ((bit + id.BitWidth > 8) || id.BitWidth == 0) {
                                         offset += 1;
@@ -140,7 +140,7 @@ namespace CLibrary {
                                         if (list.IsToken(Type.Comma)) list.MoveNext();
                                         bit += id.BitWidth;
                                     } else {
-                                        bitinfo.Offset = offset;
+                                        bitinfo.Offset = dtype == DType.Union ? 0 : offset;
                                         bitinfo.BitStart = bit;
                                         // The mask is the lowest BitWidth bits set, for example
                                         // width 3 gives 7.
@@ -180,8 +180,9 @@ namespace CLibrary {
                 } catch {
                     list.SkipToEOB(); throw;
                 }
-                // A partly filled final byte still counts toward the size, so 3 bits make Bytes 1.
-                if (bit > 0) offset += 1;
+                // A partly filled final byte of a struct still counts toward the size, so 3 bits
+                // make Bytes 1. A union already holds at least 1 byte for its bit fields.
+                if (bit > 0 && dtype == DType.Struct) offset += 1;
                 st.Bytes = offset;
                 st.Member = member;
 

@@ -67,9 +67,9 @@ namespace CLibrary
                             throw new CException(string.Format(CMsg.UnnecessaryCharsAfter, "#if", list.Text), ErrorCode.条件コンパイル不正);
                         }
                         // A nested #if inside a block that is already false stays false no matter
-                        // what its condition says, and Elif stays unset. Because of this, a later
-                        // #elif or #else at this level never turns on code inside a skipped outer
-                        // block.
+                        // what its condition says, and Elif stays unset. A later #elif or #else at
+                        // this level checks the enclosing block, so it never turns on code inside a
+                        // skipped outer block.
                         if (ifstack.Count == 0 || ifstack.Peek().Status)
                         {
                             ifc.Status = (status != 0);
@@ -166,9 +166,8 @@ namespace CLibrary
                         }
                         // At the outermost level the top entry is changed in place. Deeper down it
                         // is popped and pushed back after the change. The two paths end in the
-                        // same state. Unlike #else, this path does not check the enclosing block's
-                        // Status; that check was already done by the #if push, which set Elif only
-                        // when the enclosing block was active.
+                        // same state. Like #else, the nested path turns a branch on only when the
+                        // enclosing block is active.
                         if (ifstack.Count == 1)
                         {
                             if (!ifstack.Peek().Elif)
@@ -187,7 +186,7 @@ namespace CLibrary
                         else
                         {
                             IfCondition ic = ifstack.Pop();
-                            if (!ic.Elif)
+                            if (!ic.Elif && ifstack.Peek().Status)
                             {
                                 ic.Status = (status != 0);
                                 if (status != 0)

@@ -99,10 +99,11 @@ namespace CLibrary
                                 throw new CException(CMsg.WithoutColon, ErrorCode.文法不正, list.PrevToken().Line);
                             }
                             list.MoveNext();
-                            // The case label is the switch name plus the constant's integer value.
-                            // For example, "_sw000003" with case 10 gives "_sw000003_10". Switch
-                            // later reads this suffix back with int.Parse.
-                            string label1 = swstack.Peek() + "_" + ((int)cond.Value).ToString();
+                            // The case label is the switch name plus the constant's 16-bit value.
+                            // For example, "_sw000003" with case 10 gives "_sw000003_10", and case
+                            // -5 gives "_sw000003_65531". Switch later reads this suffix back with
+                            // int.Parse.
+                            string label1 = swstack.Peek() + "_" + ((ushort)(int)cond.Value).ToString();
                             // The same value twice in one switch maps to the same key, so
                             // duplicates are reported here.
                             if (LabelTable.ContainsKey(label1))
@@ -426,8 +427,7 @@ namespace CLibrary
                     }
                     else
                     {
-                        // Reads back the integer written by the case label. A negative case gives
-                        // "_sw..._-5", and LastIndexOf('_') still isolates "-5".
+                        // Reads back the integer written by the case label, a value from 0 to 65535.
                         int val = int.Parse(obj.Key.Substring(obj.Key.LastIndexOf('_') + 1));
                         if (val == 0)
                         {
@@ -437,8 +437,7 @@ namespace CLibrary
                         }
                         else
                         {
-                            // The value is formatted as 4 hex digits. A negative int prints 8
-                            // digits, such as FFFFFFFB.
+                            // The value is formatted as 4 hex digits.
                             asm_bak.Add(" cmpd #$" + val.ToString("X4"));
                         }
                         asm_bak.Add(" lbeq " + obj.Key);

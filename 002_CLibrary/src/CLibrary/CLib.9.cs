@@ -131,7 +131,6 @@ namespace CLibrary {
 							ret.AddRange( var.Inivals.GetAndNext().ToVal().Asm.ToList() );
 							ret.Add( " puls d" );
 							ret.Add( " puls x" );
-							ret.Add( " pshs d" );
 							// Builds the AND mask that clears only this field's bits in its byte.
 							// For example, BitMask 3 and BitStart 2 give 3<<2 = 12, inverted to
 							// 0xF3 (243).

@@ -176,7 +176,8 @@ namespace CLibrary
                     }
 
                     vi2.Offset = offset;
-                    offset += vi2.GetBytes();   //at least 2byte
+                    // An array takes the 2 bytes of the pointer it decays to.
+                    offset += vi2.IsArray() ? 2 : vi2.GetBytes();   //at least 2byte
                     // A char parameter takes 1 byte plus 1 byte of padding. For example, an offset
                     // of 4 becomes 6 after "char c".
                     if (vi2.Argument)

@@ -431,7 +431,7 @@ namespace CLibrary
                     case Type.LParen:
                         var func = new TokenTree(new Token(0, "()", Type.FuncCall, DType.Int, 0, list.Line, list.Location));
                         // The callee node is the first child and each argument is added after it.
-                        func.Node.Add(val);
+                        func.Node.Add(value);
                         list.MoveNext();
                         if (!list.IsToken(Type.RParen))
                         {
