@@ -235,7 +235,7 @@ namespace Common
                     // checksum. Example: 16 bytes at 0x1000 give count 0x13 and type S1, since
                     // segmul is 2.
                     sum += segmul + cnt + 1;
-                    s = "S" + (segmul - 2 + 1).ToString() + (segmul + cnt + 1).ToString("X2") + s + ((Byte)~sum).ToString("X2");
+                    s = "S" + (segmul - 1).ToString() + (segmul + cnt + 1).ToString("X2") + s + ((Byte)~sum).ToString("X2");
                     sw.WriteLine(s);
 
                     cnt = 0;
@@ -360,7 +360,7 @@ namespace Common
                             case "02": // 拡張セグメントアドレスレコード
                                 // Type 02 and 04 records must have length 02 and address 0000.
                                 // Type 03 and 05 records must have length 04 and address 0000.
-                                CheckSegR(line, rectype);
+                                CheckAddressRecord(line, rectype);
                                 addrhigh = int.Parse(line.Substring(9, 4), System.Globalization.NumberStyles.HexNumber);
                                 // A segment address is the base divided by 16. Example: 0x1000
                                 // gives base 0x10000. This replaces any base set earlier by a type
@@ -371,7 +371,7 @@ namespace Common
                                 sum = 4 + (addrhigh / 16 >> 8) + addrhigh / 16;
                                 break;
                             case "03": // スタートセグメントアドレスレコード
-                                CheckSegR(line, rectype);
+                                CheckAddressRecord(line, rectype);
                                 // The entry's segment and offset go into locals, so the data base
                                 // address (addrhigh) and addr are left as they were.
                                 int seg = int.Parse(line.Substring(9, 4), System.Globalization.NumberStyles.HexNumber);
@@ -381,7 +381,7 @@ namespace Common
                                 sum = 7 + (seg >> 8) + seg + (ofs >> 8) + ofs;
                                 break;
                             case "04": // 拡張リニアアドレスレコード
-                                CheckSegR(line, rectype);
+                                CheckAddressRecord(line, rectype);
                                 addrhigh = int.Parse(line.Substring(9, 4), System.Globalization.NumberStyles.HexNumber);
                                 // A linear address record gives the upper 16 bits of the address.
                                 // Example: 0x0001 gives base 0x10000.
@@ -390,7 +390,7 @@ namespace Common
                                 sum = 6 + (addrhigh >> 24) + (addrhigh >> 16);
                                 break;
                             case "05": // スタートリニアアドレスレコード
-                                CheckSegR(line, rectype);
+                                CheckAddressRecord(line, rectype);
                                 int high = int.Parse(line.Substring(9, 4), System.Globalization.NumberStyles.HexNumber);
                                 int low = int.Parse(line.Substring(13, 4), System.Globalization.NumberStyles.HexNumber);
                                 entry = high * 65536 + low;
@@ -470,7 +470,7 @@ namespace Common
             return b;
         }
 
-        private static void CheckSegR(string txt, string rtype)
+        private static void CheckAddressRecord(string txt, string rtype)
         {
             if (rtype == "02" || rtype == "04")
             {

@@ -38,7 +38,7 @@ namespace MCC
 		{
 			try
 			{	CLib cc = new CLib();
-				SetDefaultOptions(ref cc);
+				SetDefaultOptions(cc);
 				options = GetParameters(args, true);
 				if (inFile.Count == 0)
 				{	Console.WriteLine("使い方: MCC [オプション] ファイル名.c ...");
@@ -77,7 +77,7 @@ namespace MCC
 			{	Console.WriteLine(e.Message);
 				return 1;}
 		}
-		static void SetDefaultOptions(ref CLib cc)
+		static void SetDefaultOptions(CLib cc)
 		{
 			// Config defaults are parsed with IsSetFile false, so a bare word there throws instead
 			// of being taken as an input file.
