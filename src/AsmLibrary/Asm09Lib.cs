@@ -779,12 +779,12 @@ namespace AsmLibrary
             return res.ToArray();
         }
 
-        private int _Execute(string[] source, out byte[] binary, bool optimize, bool os6809, bool iscase, bool kanji)
+        private int _Execute(string[] source, out byte[] binary, bool optimize, bool os9, bool iscase, bool kanji)
         {
             byte[] obj = new byte[0];
             int res = 0;
             this.IsOptimize = optimize;
-            this.IsOs9 = os6809;
+            this.IsOs9 = os9;
             this.IsCase = iscase;
             this.IsKanji = kanji;
 
