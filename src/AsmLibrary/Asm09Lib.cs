@@ -4342,18 +4342,18 @@ namespace AsmLibrary
                 fileName = this.GetFilePath(fileName, this.LibraryPath);
                 string[] temp = File.ReadAllLines(fileName, Encoding.GetEncoding(this.IsKanji ? "shift_jis" : "windows-1252"));
 
-                Asm09Lib dec = new Asm09Lib();
-                dec.LibraryPath = this.LibraryPath;
+                Asm09Lib asm = new Asm09Lib();
+                asm.LibraryPath = this.LibraryPath;
                 byte[] obj = new byte[0];
 
                 // The file is assembled by a separate Asm09Lib instance and only its non-local
                 // labels are taken, with the optional ",prefix" put in front of each name.
-                if (dec.Execute(temp, out obj, this.IsOptimize, this.IsCase) == -2)
+                if (asm.Execute(temp, out obj, this.IsOptimize, this.IsCase) == -2)
                 {
                     throw new Exception(string.Format(AsmMsg.ErrorOccurred, fileName));
                 }
 
-                foreach (var kvp in dec.LabelInformation)
+                foreach (var kvp in asm.LabelInformation)
                 {
                     // Labels already defined here are kept, and imported labels with the same name
                     // are ignored.
