@@ -4396,19 +4396,19 @@ namespace AsmLibrary
                     this.Output1Byte(ref obj, this.Calc(s[2]));
                     this.Output1Byte(ref obj, this.Calc(s[3]));
 
-                    byte temp = 0;
-                    byte[] temp2 = new byte[obj.Count];
+                    byte parity = 0;
+                    byte[] header = new byte[obj.Count];
 
-                    obj.Values.CopyTo(temp2, 0);
+                    obj.Values.CopyTo(header, 0);
 
                     for (int i = 0; i < 8; i++)
                     {
-                        temp ^= temp2[i];
+                        parity ^= header[i];
                     }
 
-                    // 0xff - temp equals the bitwise complement of the XOR. Example: an XOR of
+                    // 0xff - parity equals the bitwise complement of the XOR. Example: an XOR of
                     // 0x5A gives a check byte of 0xA5.
-                    this.Output1Byte(ref obj, 0xff - temp);
+                    this.Output1Byte(ref obj, 0xff - parity);
                     this.Output2Bytes(ref obj, this.Calc(s[4]));
                     this.Output2Bytes(ref obj, this.Calc(s[5]));
                 }
