@@ -2403,8 +2403,7 @@ namespace AsmLibrary
                     // Example: "%2*8" becomes "16".
                     if (s.StartsWith("%") && (s.Length > 1))
                     {
-                        int k = this.Calc(s.Substring(1));
-                        s = k.ToString();
+                        s = this.Calc(s.Substring(1)).ToString();
                     }
 
                     if (ptable[0].ContainsKey(this.MacroParam[this.Opecode][i]))
@@ -5029,9 +5028,8 @@ namespace AsmLibrary
         {
             public int Compare(object x, object y)
             {
-                string _x = (string)x;
                 // Sorts in descending order of length.
-                return ((string)y).Length - _x.Length;
+                return ((string)y).Length - ((string)x).Length;
             }
         }
 
