@@ -601,7 +601,7 @@ namespace AsmLibrary
             {
                 if (str.Trim().Equals("") || str.StartsWith("*"))
                 {
-                    res.Add(str.TrimEnd()); ;
+                    res.Add(str.TrimEnd());
                     continue;
                 }
 
@@ -1809,7 +1809,7 @@ namespace AsmLibrary
 
             // Blank lines, lines starting with '*', and lines whose first non-blank character is
             // ';' are comments in full.
-            if (text.Trim().Equals("") || text.StartsWith("*") || text.Trim().Trim().StartsWith(";"))
+            if (text.Trim().Equals("") || text.StartsWith("*") || text.Trim().StartsWith(";"))
             {
                 this.Comment = text;
                 return;
@@ -3399,7 +3399,6 @@ namespace AsmLibrary
             this.CntProc = 0;
             this.CntMacro = 0;
             this.CntLocal = 0;
-            this.CntProc = 0;
             this.CntP1 = 0;
             this.IsAssemble = true;
             this.IsFileErr = false;
