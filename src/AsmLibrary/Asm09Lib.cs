@@ -601,7 +601,7 @@ namespace AsmLibrary
             {
                 if (str.Trim().Equals("") || str.StartsWith("*"))
                 {
-                    res.Add(str.TrimEnd()); ;
+                    res.Add(str.TrimEnd());
                     continue;
                 }
 
@@ -779,12 +779,12 @@ namespace AsmLibrary
             return res.ToArray();
         }
 
-        private int _Execute(string[] source, out byte[] binary, bool optimize, bool os6809, bool iscase, bool kanji)
+        private int _Execute(string[] source, out byte[] binary, bool optimize, bool os9, bool iscase, bool kanji)
         {
             byte[] obj = new byte[0];
             int res = 0;
             this.IsOptimize = optimize;
-            this.IsOs9 = os6809;
+            this.IsOs9 = os9;
             this.IsCase = iscase;
             this.IsKanji = kanji;
 
@@ -1809,7 +1809,7 @@ namespace AsmLibrary
 
             // Blank lines, lines starting with '*', and lines whose first non-blank character is
             // ';' are comments in full.
-            if (text.Trim().Equals("") || text.StartsWith("*") || text.Trim().Trim().StartsWith(";"))
+            if (text.Trim().Equals("") || text.StartsWith("*") || text.Trim().StartsWith(";"))
             {
                 this.Comment = text;
                 return;
@@ -2403,8 +2403,7 @@ namespace AsmLibrary
                     // Example: "%2*8" becomes "16".
                     if (s.StartsWith("%") && (s.Length > 1))
                     {
-                        int k = this.Calc(s.Substring(1));
-                        s = k.ToString();
+                        s = this.Calc(s.Substring(1)).ToString();
                     }
 
                     if (ptable[0].ContainsKey(this.MacroParam[this.Opecode][i]))
@@ -3400,7 +3399,6 @@ namespace AsmLibrary
             this.CntProc = 0;
             this.CntMacro = 0;
             this.CntLocal = 0;
-            this.CntProc = 0;
             this.CntP1 = 0;
             this.IsAssemble = true;
             this.IsFileErr = false;
@@ -4342,18 +4340,18 @@ namespace AsmLibrary
                 fileName = this.GetFilePath(fileName, this.LibraryPath);
                 string[] temp = File.ReadAllLines(fileName, Encoding.GetEncoding(this.IsKanji ? "shift_jis" : "windows-1252"));
 
-                Asm09Lib dec = new Asm09Lib();
-                dec.LibraryPath = this.LibraryPath;
+                Asm09Lib asm = new Asm09Lib();
+                asm.LibraryPath = this.LibraryPath;
                 byte[] obj = new byte[0];
 
                 // The file is assembled by a separate Asm09Lib instance and only its non-local
                 // labels are taken, with the optional ",prefix" put in front of each name.
-                if (dec.Execute(temp, out obj, this.IsOptimize, this.IsCase) == -2)
+                if (asm.Execute(temp, out obj, this.IsOptimize, this.IsCase) == -2)
                 {
                     throw new Exception(string.Format(AsmMsg.ErrorOccurred, fileName));
                 }
 
-                foreach (var kvp in dec.LabelInformation)
+                foreach (var kvp in asm.LabelInformation)
                 {
                     // Labels already defined here are kept, and imported labels with the same name
                     // are ignored.
@@ -4396,19 +4394,19 @@ namespace AsmLibrary
                     this.Output1Byte(ref obj, this.Calc(s[2]));
                     this.Output1Byte(ref obj, this.Calc(s[3]));
 
-                    byte temp = 0;
-                    byte[] temp2 = new byte[obj.Count];
+                    byte parity = 0;
+                    byte[] header = new byte[obj.Count];
 
-                    obj.Values.CopyTo(temp2, 0);
+                    obj.Values.CopyTo(header, 0);
 
                     for (int i = 0; i < 8; i++)
                     {
-                        temp ^= temp2[i];
+                        parity ^= header[i];
                     }
 
-                    // 0xff - temp equals the bitwise complement of the XOR. Example: an XOR of
+                    // 0xff - parity equals the bitwise complement of the XOR. Example: an XOR of
                     // 0x5A gives a check byte of 0xA5.
-                    this.Output1Byte(ref obj, 0xff - temp);
+                    this.Output1Byte(ref obj, 0xff - parity);
                     this.Output2Bytes(ref obj, this.Calc(s[4]));
                     this.Output2Bytes(ref obj, this.Calc(s[5]));
                 }
@@ -5029,9 +5027,8 @@ namespace AsmLibrary
         {
             public int Compare(object x, object y)
             {
-                string _x = (string)x;
                 // Sorts in descending order of length.
-                return ((string)y).Length - _x.Length;
+                return ((string)y).Length - ((string)x).Length;
             }
         }
 
