@@ -630,9 +630,9 @@ namespace CLibrary
             }
             catch (CException exp)
             {
-                // A failure here is recorded as an error with column -2 instead of stopping the
+                // A failure here is recorded as an ERROR entry instead of stopping the
                 // analysis, so the error status is still returned.
-                ErrAdd(exp.Line, exp.Code, -2, -2, exp.Message);
+                ErrAdd(exp.Line, exp.Code, ERROR, ERROR, exp.Message);
             }
             return GetErrStatus();
         }

@@ -117,7 +117,7 @@ namespace CLibrary {
                                         throw new CException(string.Format(CMsg.IllegalDataType, id.Name), ErrorCode.文法不正, list.PrevToken().Line);
                                     }
                                     if (ds.DeclareData.Contains(Type.DType, "signed")) {
-                                        ErrAdd(list.PrevToken().Line, ErrorCode.データ型不正, -1, 3, string.Format(CMsg.IgnoreSignedBit, id.Name));
+                                        ErrAdd(list.PrevToken().Line, ErrorCode.データ型不正, WARNING, WarningLevel3, string.Format(CMsg.IgnoreSignedBit, id.Name));
                                     }
                                     if (id.Structure.Count() > 0) throw new CException(string.Format(CMsg.InvalidBitPointer, id.Name), ErrorCode.文法不正, list.PrevToken().Line);
                                     // Bit fields are packed into single bytes, so a width over 8
@@ -257,7 +257,7 @@ namespace CLibrary {
             // storage class.
             ds.Class = ""; // class==typedef
             if (list.IsToken(Type.SemiColon) || list.IsToken(Type.RCurl) || list.IsToken(Type.Null)) {
-                ErrAdd(list.PrevToken().Line, ErrorCode.文法不正, -1, 3, CMsg.NoSynonym);
+                ErrAdd(list.PrevToken().Line, ErrorCode.文法不正, WARNING, WarningLevel3, CMsg.NoSynonym);
                 return;
             }
             while (!list.IsToken(Type.SemiColon) && !list.IsToken(Type.RCurl) && !list.IsToken(Type.Null)) {

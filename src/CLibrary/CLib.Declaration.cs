@@ -186,16 +186,16 @@ namespace CLibrary
         /// </summary>
         private int GetErrStatus()
         {
-            int ret=0;
+            int ret=NORMAL;
             foreach (ErrorInfo info in Err)
             {
-                if (info.Type==-2)
+                if (info.Type==ERROR)
                 {
-                    return -2;
+                    return ERROR;
                 }
-                else if (info.Type==-1)
+                else if (info.Type==WARNING)
                 {
-                    ret=-1;
+                    ret=WARNING;
                 }
             }
             return ret;
@@ -340,7 +340,7 @@ namespace CLibrary
                     }
                     else if (!var.Class.Equals("static") && nv.Class.Equals("static"))
                     {
-                        ErrAdd(list.PrevToken().Line, ErrorCode.関数不正, -1, 3, String.Format(CMsg.StaticAlreadyDeclaired, var.Name));
+                        ErrAdd(list.PrevToken().Line, ErrorCode.関数不正, WARNING, WarningLevel3, String.Format(CMsg.StaticAlreadyDeclaired, var.Name));
                     }
                     if (nv.Class.Equals("static"))
                     {
@@ -405,7 +405,7 @@ namespace CLibrary
                 }
                 else if (!var.Class.Equals("static") && nv.Class.Equals("static"))
                 {
-                    ErrAdd(List.PrevToken().Line, ErrorCode.関数不正, -1, 3, String.Format(CMsg.StaticAlreadyDeclaired, var.Name));
+                    ErrAdd(List.PrevToken().Line, ErrorCode.関数不正, WARNING, WarningLevel3, String.Format(CMsg.StaticAlreadyDeclaired, var.Name));
                 }
                 if (IdTable.Level>1)
                 {
@@ -468,7 +468,7 @@ namespace CLibrary
                 {
                     throw new CException(String.Format(CMsg.ExternWithInival, var.Name), ErrorCode.変数重複定義);
                 }
-                ErrAdd(list.Line, ErrorCode.変数不正, -1, 3, String.Format(CMsg.ExternWithInival, var.Name));
+                ErrAdd(list.Line, ErrorCode.変数不正, WARNING, WarningLevel3, String.Format(CMsg.ExternWithInival, var.Name));
                 var.Class="";
             }
             if (!IdTable.Peek().ContainsKey(var.Name))
@@ -648,12 +648,12 @@ namespace CLibrary
             {
                 if (!var.Compare(co))
                 {
-                    ErrAdd(List.Line, ErrorCode.型変換不正, -1, 2, string.Format(CMsg.PointerUnmatch, var.GetString(), co.GetString()));
+                    ErrAdd(List.Line, ErrorCode.型変換不正, WARNING, WarningLevel2, string.Format(CMsg.PointerUnmatch, var.GetString(), co.GetString()));
                 }
             }
             if (var.IsPointer() && !var.Const && co.Const)
             {
-                ErrAdd(List.Line, ErrorCode.式不正, -1, 3, string.Format(CMsg.CopyConstPointer, co.Text));
+                ErrAdd(List.Line, ErrorCode.式不正, WARNING, WarningLevel3, string.Format(CMsg.CopyConstPointer, co.Text));
             }
             return ret;
         }
@@ -747,7 +747,7 @@ namespace CLibrary
                                 {
                                     if (!vi.Compare(co))
                                     {
-                                        ErrAdd(List.Line, ErrorCode.型変換不正, -1, 2, string.Format(CMsg.PointerUnmatch, vi.GetString(), co.GetString()));
+                                        ErrAdd(List.Line, ErrorCode.型変換不正, WARNING, WarningLevel2, string.Format(CMsg.PointerUnmatch, vi.GetString(), co.GetString()));
                                     }
                                 }
                             }
@@ -776,7 +776,7 @@ namespace CLibrary
                                 {
                                     if (!vi.Compare(co))
                                     {
-                                        ErrAdd(List.Line, ErrorCode.型変換不正, -1, 2, string.Format(CMsg.PointerUnmatch, vi.GetString(), co.GetString()));
+                                        ErrAdd(List.Line, ErrorCode.型変換不正, WARNING, WarningLevel2, string.Format(CMsg.PointerUnmatch, vi.GetString(), co.GetString()));
                                     }
                                 }
                             }

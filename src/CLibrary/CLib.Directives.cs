@@ -49,7 +49,7 @@ namespace CLibrary
                 catch (CException e)
                 {
                     TextAdd(clist, filename, pos, unit);
-                    ErrAdd(Text.Count() - 1, e.Code, -2, -2, e.Message);
+                    ErrAdd(Text.Count() - 1, e.Code, ERROR, ERROR, e.Message);
                     clist = "";
                     continue;
                 }
@@ -92,7 +92,7 @@ namespace CLibrary
                     catch (CException e)
                     {
                         TextAdd(clist, filename, pos, unit);
-                        ErrAdd(Text.Count() - 1, e.Code, -2, -2, e.Message);
+                        ErrAdd(Text.Count() - 1, e.Code, ERROR, ERROR, e.Message);
                         clist = "";
                     }
                 }
@@ -142,7 +142,7 @@ namespace CLibrary
                     catch (CException e)
                     {
                         TextAdd(clist, filename, pos, unit);
-                        ErrAdd(Text.Count() - 1, e.Code, -2, -2, e.Message);
+                        ErrAdd(Text.Count() - 1, e.Code, ERROR, ERROR, e.Message);
                         clist = "";
                     }
                 }
@@ -205,7 +205,7 @@ namespace CLibrary
                     catch (CException e)
                     {
                         TextAdd(clist, filename, pos, unit);
-                        ErrAdd(Text.Count() - 1, e.Code, -2, -2, e.Message);
+                        ErrAdd(Text.Count() - 1, e.Code, ERROR, ERROR, e.Message);
                         clist = "";
                     }
                 }
@@ -214,7 +214,7 @@ namespace CLibrary
                     if (ifstack.Count == 0 || ifstack.Peek().Else)
                     {
                         TextAdd(clist, filename, pos, unit);
-                        ErrAdd(Text.Count() - 1, ErrorCode.条件コンパイル不正, -2, -2, CMsg.ElseWithoutConditionalIf);
+                        ErrAdd(Text.Count() - 1, ErrorCode.条件コンパイル不正, ERROR, ERROR, CMsg.ElseWithoutConditionalIf);
                         clist = "";
                     }
                     else
@@ -249,7 +249,7 @@ namespace CLibrary
                     if (ifstack.Count == 0)
                     {
                         TextAdd(clist, filename, pos, unit);
-                        ErrAdd(Text.Count() - 1, ErrorCode.条件コンパイル不正, -2, -2, CMsg.EndWithoutConditionalIf);
+                        ErrAdd(Text.Count() - 1, ErrorCode.条件コンパイル不正, ERROR, ERROR, CMsg.EndWithoutConditionalIf);
                         clist = "";
                     }
                     else
@@ -278,7 +278,7 @@ namespace CLibrary
                             if (DefineTable.ContainsKey(macro))
                             {
                                 TextAdd(clist, filename, pos, unit);
-                                ErrAdd(Text.Count() - 1, ErrorCode.マクロ不正, -1, 3, string.Format(CMsg.DefineReplaced, macro));
+                                ErrAdd(Text.Count() - 1, ErrorCode.マクロ不正, WARNING, WarningLevel3, string.Format(CMsg.DefineReplaced, macro));
                             }
                             DeleteDefine(macro);
                             int num = -1;
@@ -381,7 +381,7 @@ namespace CLibrary
                         catch (CException e)
                         {
                             TextAdd(clist, filename, pos, unit);
-                            ErrAdd(Text.Count() - 1, e.Code, -2, -2, e.Message);
+                            ErrAdd(Text.Count() - 1, e.Code, ERROR, ERROR, e.Message);
                             clist = "";
                         }
                     }
@@ -391,14 +391,14 @@ namespace CLibrary
                         if (list.IsToken(Type.Null))
                         {
                             TextAdd(clist, filename, pos, unit);
-                            ErrAdd(Text.Count() - 1, ErrorCode.文法不正, -1, 3, CMsg.NoIdentifier);
+                            ErrAdd(Text.Count() - 1, ErrorCode.文法不正, WARNING, WarningLevel3, CMsg.NoIdentifier);
                             clist = "";
                             continue;
                         }
                         else if (!list.IsToken(Type.Identifier))
                         {
                             TextAdd(clist, filename, pos, unit);
-                            ErrAdd(Text.Count() - 1, ErrorCode.文法不正, -2, -2, string.Format(CMsg.DefineSyntaxError, list.Text));
+                            ErrAdd(Text.Count() - 1, ErrorCode.文法不正, ERROR, ERROR, string.Format(CMsg.DefineSyntaxError, list.Text));
                             clist = "";
                             continue;
                         }
@@ -415,7 +415,7 @@ namespace CLibrary
                         catch (CException e)
                         {
                             TextAdd(clist, filename, pos, unit);
-                            ErrAdd(Text.Count() - 1, e.Code, -2, -2, e.Message);
+                            ErrAdd(Text.Count() - 1, e.Code, ERROR, ERROR, e.Message);
                             break;
                         }
                         clist = "";
@@ -424,13 +424,13 @@ namespace CLibrary
                     {
                         // #error ends preprocessing of this file right away with -2.
                         TextAdd(clist, filename, pos, unit);
-                        ErrAdd(Text.Count() - 1, ErrorCode.コンパイル不正, -2, -2, list.Text);
-                        return -2;
+                        ErrAdd(Text.Count() - 1, ErrorCode.コンパイル不正, ERROR, ERROR, list.Text);
+                        return ERROR;
                     }
                     else if (list.IsToken(Type.Warning))
                     {
                         TextAdd(clist, filename, pos, unit);
-                        ErrAdd(Text.Count() - 1, ErrorCode.コンパイル不正, -1, 5, list.Text);
+                        ErrAdd(Text.Count() - 1, ErrorCode.コンパイル不正, WARNING, WarningLevel5, list.Text);
                         list.MoveNext();
                         clist = "";
                     }
@@ -460,7 +460,7 @@ namespace CLibrary
                         catch (CException e)
                         {
                             TextAdd(clist, filename, pos, unit);
-                            ErrAdd(Text.Count() - 1, e.Code, -2, -2, e.Message);
+                            ErrAdd(Text.Count() - 1, e.Code, ERROR, ERROR, e.Message);
                             clist = "";
                         }
                     }
@@ -486,8 +486,8 @@ namespace CLibrary
                         catch (Exception e)
                         {
                             TextAdd(clist, filename, pos, unit);
-                            ErrAdd(Text.Count() - 1, ErrorCode.ファイル不正, -2, -2, e.Message);
-                            return -2;
+                            ErrAdd(Text.Count() - 1, ErrorCode.ファイル不正, ERROR, ERROR, e.Message);
+                            return ERROR;
                         }
                     }
                     else
@@ -941,7 +941,7 @@ namespace CLibrary
             {
                 // The first error stops the rest of this unit. The functions compiled before it
                 // stay in AsmLines.
-                ErrAdd(e.Line, e.Code, -2, -2, e.Message);
+                ErrAdd(e.Line, e.Code, ERROR, ERROR, e.Message);
             }
             if (RemoveUnused)
             {

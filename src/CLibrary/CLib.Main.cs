@@ -853,9 +853,9 @@ namespace CLibrary{
             Code = new AsmCode09();
 
             //プリプロセス
-            if (PreProcess(CText, FileName) == -2) {	//プリコンパイルに失敗した場合
+            if (PreProcess(CText, FileName) == ERROR) {	//プリコンパイルに失敗した場合
                 AsmText = new string[0];	//空の文字列配列
-                return -2;
+                return ERROR;
             }
             // Options are applied after preprocessing and before lexing, so they override settings
             // made in the source at that point.
@@ -863,21 +863,21 @@ namespace CLibrary{
                 Option = option;
             }
             //字句解析
-            if (LexAnalysis(Text) == -2) {	//字句解析に失敗した場合
+            if (LexAnalysis(Text) == ERROR) {	//字句解析に失敗した場合
                 AsmText = new string[0];	//空の文字列配列
-                return -2;				//終了
+                return ERROR;				//終了
             }
 
             //構文解析
-            if (Parse() == -2) {
+            if (Parse() == ERROR) {
                 AsmText = new string[0];
-                return -2;
+                return ERROR;
             }
 
             //リンク
-            if (Link() == -2) {
+            if (Link() == ERROR) {
                 AsmText = new string[0];
-                return -2;
+                return ERROR;
             }
 
             // Optimisation runs after linking and before code generation, only when OptimizeCode

@@ -240,7 +240,7 @@ namespace CLibrary
             // The operator text replaces "<-" in the message.
             if (val1.IsPointerOrArray() || val2.IsPointerOrArray())
                 if (!val1.Compare(val2))
-                    ErrAdd(op.Line, ErrorCode.データ型不正, -1, 2,
+                    ErrAdd(op.Line, ErrorCode.データ型不正, WARNING, WarningLevel2,
                         String.Format(CMsg.PointerUnmatch, val1.GetString(), val2.GetString())
                             .Replace("<-", op.Text));
 
@@ -472,7 +472,7 @@ namespace CLibrary
             // Storing a pointer to const in a pointer to non-const only adds a level-3 report
             // through ErrAdd. The assignment still proceeds.
             if (val1.IsPointer() && !val1.Const && val2.Const)
-                ErrAdd(val1.Line, ErrorCode.式不正, -1, 3,
+                ErrAdd(val1.Line, ErrorCode.式不正, WARNING, WarningLevel3,
                     String.Format(CMsg.CopyConstPointer, val2.Text));
 
             // A structure with a const member cannot be assigned as a whole. StructTable must
@@ -494,7 +494,7 @@ namespace CLibrary
                     String msg = String.Format(val1.IsFuncPointer() ?
                             CMsg.FunctionUnmatch : CMsg.PointerUnmatch,
                         val1.GetString(), val2.GetString());
-                    ErrAdd(op.Line, ErrorCode.データ型不正, -1, 2, msg);
+                    ErrAdd(op.Line, ErrorCode.データ型不正, WARNING, WarningLevel2, msg);
                 }
 
             //ポインタ代入は比較でやってるのでここで
@@ -744,7 +744,7 @@ namespace CLibrary
                 IdTable.Root().Add(v.Name, i);
                 if (IdTable.Level > 1)
                     IdTable.Add(v.Name, i);
-                ErrAdd(exp.Node[0].Line, ErrorCode.関数不正, -1, 1,
+                ErrAdd(exp.Node[0].Line, ErrorCode.関数不正, WARNING, WarningLevel1,
                     String.Format(CMsg.UndefFuncCall, exp.Node[0].Text));
             }
 
@@ -759,7 +759,7 @@ namespace CLibrary
 
             val.Shift();
             if (!val.Omit && val.Param.Count != exp.Node.Count - 1)
-                ErrAdd(exp.Line, ErrorCode.関数不正, -1, 4,
+                ErrAdd(exp.Line, ErrorCode.関数不正, WARNING, WarningLevel4,
                     String.Format(CMsg.ParamsUnmatch, val.Text));
 
             //順番に注意
@@ -781,12 +781,12 @@ namespace CLibrary
                             throw new CException(CMsg.StructUnmatch, ErrorCode.データ型不正);
 
                     if (p.IsPointer() && p.Const && !v.Const)
-                        ErrAdd(exp.Line, ErrorCode.式不正, -1, 3,
+                        ErrAdd(exp.Line, ErrorCode.式不正, WARNING, WarningLevel3,
                             String.Format(CMsg.CopyConstPointer, p.Text));
 
                     if ((v.IsPointer() || p.IsPointerOrArray())
                         && !v.Compare(p))
-                        ErrAdd(exp.Line, ErrorCode.データ型不正, -1, 2,
+                        ErrAdd(exp.Line, ErrorCode.データ型不正, WARNING, WarningLevel2,
                             String.Format(CMsg.PointerUnmatch, v.GetString(), p.GetString()));
 
                     // The argument takes on the parameter's full type, so the pushed code matches

@@ -252,8 +252,8 @@ namespace CLibrary
                         VarInfo prev = IdTable.Root()[vi.StaticKey].ToVar();
                         if (prev.Inivals.Count > 0 && vi.Inivals.Count > 0)
                         {
-                            ErrAdd(0, ErrorCode.リンク不正, -2, 0, string.Format(CMsg.MultiplyId, vi.Name));
-                            return -2;
+                            ErrAdd(0, ErrorCode.リンク不正, ERROR, 0, string.Format(CMsg.MultiplyId, vi.Name));
+                            return ERROR;
                         }
                         // A symbol declared with different sizes keeps the largest size in both
                         // entries, so the storage fits every declaration.
@@ -275,7 +275,7 @@ namespace CLibrary
             }
 
             Code.GenerateAsm();
-            return 0;
+            return NORMAL;
         }
 
         /// <summary>

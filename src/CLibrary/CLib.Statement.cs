@@ -56,7 +56,7 @@ namespace CLibrary
                             // missing-semicolon error is logged but compiling goes on.
                             if (list.IsToken(Type.RCurl))
                             {
-                                ErrAdd(list.PrevToken().Line, ErrorCode.文法不正, -1, 5, CMsg.WithoutSemicolon);
+                                ErrAdd(list.PrevToken().Line, ErrorCode.文法不正, WARNING, WarningLevel5, CMsg.WithoutSemicolon);
                             }
                         }
                         else
@@ -686,7 +686,7 @@ namespace CLibrary
                 {
                     // A void function returning a value gets a warning only, and the code is still
                     // generated.
-                    ErrAdd(list.Line, ErrorCode.関数不正, -1, 4, string.Format(CMsg.VoidFuncReturns, fun.Name));
+                    ErrAdd(list.Line, ErrorCode.関数不正, WARNING, WarningLevel4, string.Format(CMsg.VoidFuncReturns, fun.Name));
                 }
                 if (fun.IsStruct() || left.IsStruct())
                 {
@@ -700,7 +700,7 @@ namespace CLibrary
                 {
                     if (!fun.Compare(left))
                     {
-                        ErrAdd(List.Line, ErrorCode.式不正, -1, 2, string.Format(CMsg.ReturnValueUnmatch, left.GetString(), fun.GetString()));
+                        ErrAdd(List.Line, ErrorCode.式不正, WARNING, WarningLevel2, string.Format(CMsg.ReturnValueUnmatch, left.GetString(), fun.GetString()));
                     }
                 }
                 if (left.IsSimple() && left.DataType == DType.Void)
@@ -709,7 +709,7 @@ namespace CLibrary
                 }
                 if (left.IsPointer() && left.Const && !fun.Const)
                 {
-                    ErrAdd(left.Line, ErrorCode.式不正, -1, 3, string.Format(CMsg.CopyConstPointer, left.Text));
+                    ErrAdd(left.Line, ErrorCode.式不正, WARNING, WarningLevel3, string.Format(CMsg.CopyConstPointer, left.Text));
                 }
                 // The value is pushed, cast to the function's return type, and pulled back in that
                 // type. The cast then works on the right width.
@@ -721,7 +721,7 @@ namespace CLibrary
             }
             else if (fun.IsPointer() || fun.DataType != DType.Void)
             {
-                ErrAdd(list.Line, ErrorCode.関数不正, -1, 4, string.Format(CMsg.WithoutReturnValue, fun.Name));
+                ErrAdd(list.Line, ErrorCode.関数不正, WARNING, WarningLevel4, string.Format(CMsg.WithoutReturnValue, fun.Name));
             }
             // The epilogue is always emitted. U holds the frame base, so resetting S to U drops
             // the locals, and puls u,pc restores the caller's frame and returns.
@@ -751,7 +751,7 @@ namespace CLibrary
             // A missing ';' is logged and parsing goes on without consuming a token.
             if (!list.IsToken(Type.SemiColon))
             {
-                ErrAdd(list.PrevToken().Line, ErrorCode.文法不正, -1, 5, CMsg.WithoutSemicolon);
+                ErrAdd(list.PrevToken().Line, ErrorCode.文法不正, WARNING, WarningLevel5, CMsg.WithoutSemicolon);
                 return;
             }
             list.MoveNext();

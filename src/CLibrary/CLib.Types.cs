@@ -464,7 +464,7 @@ public partial class CLib
 				string str = "";
 				// The line number is zero-padded to six digits, so line 42 is written as "
 				// ;_Line=000042". The constructor's regex depends on this format.
-				if (suffix) { str = " " + ";_Line=" + line.ToString("d6"); }
+				if (suffix) { str = " " + ASMMSG + line.ToString("d6"); }
 				return str;
 			}
 		}
@@ -602,12 +602,12 @@ public partial class CLib
 			get;
 			private set;
 		}
-		public CException(string message, ErrorCode code, Int32 line) : base(message)	{Code = code;Level = -2; Line = line;}
+		public CException(string message, ErrorCode code, Int32 line) : base(message)	{Code = code;Level = ERROR; Line = line;}
 		/// <summary>
 		/// Without an explicit line, the error takes the current token's line, or the last token's
 		/// line once parsing has passed the end.
 		/// </summary>
-		public CException(string message, ErrorCode code) : base(message) { Code = code;Level = -2;Line = List.Pos < List.Count() ? List.Line : List[List.Count() - 1].Line; }
+		public CException(string message, ErrorCode code) : base(message) { Code = code;Level = ERROR;Line = List.Pos < List.Count() ? List.Line : List[List.Count() - 1].Line; }
 	}
 	/// <summary>
 	/// A stack of scopes. Lookups search from the innermost scope outward, so an inner name hides
