@@ -270,7 +270,7 @@ namespace CLibrary {
 				if ( isstruct ) {
 					ret.Add( "_STWK equ _WORK+" + globaloffset );
 					//最も大きな構造体に合わせて確保する
-					var size = StructTable.Values.Aggregate( 0, ( current, si ) => { int s = si.Bytes > current ? si.Bytes : current; current = s; return s; } );
+					var size = StructTable.Values.Aggregate( 0, ( current, si ) => si.Bytes > current ? si.Bytes : current );
 					globaloffset += size;
 				}
 				//システムスタックの定義

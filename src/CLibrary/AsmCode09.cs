@@ -114,13 +114,13 @@ namespace CLibrary
                         // mantissa in bits 22..0. The sign sits between exponent and mantissa,
                         // unlike IEEE. For example, 1.0f gives exponent 0x7F and the result
                         // 0x7F000000.
-                        fval = (uint)(((ulong)(uint)exponent << (23 + 1)) |
-                                      ((ulong)(uint)sign << 23) |
-                                      ((ulong)(uint)mantissa));
+                        fval = (uint)(((ulong)exponent << (23 + 1)) |
+                                      ((ulong)sign << 23) |
+                                      mantissa);
                         break;
                     case DType.Double:
                     case DType.LDouble:
-                        fval = (ulong)BitConverter.ToInt64(BitConverter.GetBytes((double)Math.Abs(val)), 0);
+                        fval = (ulong)BitConverter.ToInt64(BitConverter.GetBytes(Math.Abs(val)), 0);
                         // With the sign bit clear, fval >> 52 is exactly the 11-bit IEEE double
                         // exponent.
                         exponent = (int)((fval >> 52));
@@ -134,7 +134,7 @@ namespace CLibrary
                         // 0x7F and the result 0x7F00000000000000.
                         fval = (((ulong)exponent << (55 + 1)) |
                                 ((ulong)sign << 55) |
-                                ((ulong)mantissa));
+                                mantissa);
                         break;
                     default:
                         throw new CException(string.Format(CMsg.IllegalDataType, dtype),

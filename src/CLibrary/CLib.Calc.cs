@@ -97,7 +97,7 @@ namespace CLibrary
             obj.DataType = DType.Char;
             // The array length counts the terminating NUL, so "abc" becomes char[4].
             obj.Structure.Add(string.Format("[{0}]", exp.Text.Length + 1), Type.Array,
-                                DType.Int, (double)exp.Text.Length + 1, exp.Line, exp.Location);
+                                DType.Int, exp.Text.Length + 1, exp.Line, exp.Location);
 
             obj.Text = exp.Text;
             obj.ExpType = Type.VarExp;

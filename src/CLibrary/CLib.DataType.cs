@@ -222,7 +222,7 @@ namespace CLibrary {
             } else if (list.IsToken(Type.LCurl)) {
                 tag = "_t" + (labelno++).ToString("d6");
             } else {
-                throw new CException(string.Format(string.Format(CMsg.DeclareSyntaxError, list.PrevToken().Text)), ErrorCode.文法不正);
+                throw new CException(string.Format(CMsg.DeclareSyntaxError, list.PrevToken().Text), ErrorCode.文法不正);
             }
 
             // memberリスト
@@ -603,7 +603,7 @@ namespace CLibrary {
                 if (id.Structure.Count() > 0 && id.Structure[0].Type == Type.Array && !id.Structure.Contains(Type.Pointer)) throw new CException(string.Format(CMsg.InvalidFuncArray, id.Name), ErrorCode.文法不正);
                 id.DeclareId.Add(list.Current());
                 list.MoveNext();
-                id.Type = id.Structure.Contains(Type.Pointer) ? id.Type = Type.FuncPtr : Type.Function;
+                id.Type = id.Structure.Contains(Type.Pointer) ? Type.FuncPtr : Type.Function;
                 id.Structure.Add("()", Type.Function, 1);
                 // The parameter tokens are copied into DeclareId, and then the position is rolled
                 // back so that Split can parse the same tokens as parameters.

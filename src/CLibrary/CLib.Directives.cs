@@ -339,7 +339,7 @@ namespace CLibrary
                                         // ADD(a,b) a+b", a gets 0 and b gets 1, and RebuildDefine
                                         // swaps in paramtable[0] and paramtable[1].
                                         macrolist[macrolist.Count() - 1].Type = Type.Macro;
-                                        macrolist[macrolist.Count() - 1].Value = (double)macroparam[list[j].Text];
+                                        macrolist[macrolist.Count() - 1].Value = macroparam[list[j].Text];
                                     }
                                 }
                             }
@@ -474,7 +474,7 @@ namespace CLibrary
                             {
                                 throw new CException(CMsg.BadFileName, ErrorCode.ファイル不正);
                             }
-                            path = GetFilePath(path, path.StartsWith("<") ? true : false);
+                            path = GetFilePath(path, path.StartsWith("<"));
                             // Each nested include raises nest by one, and the guard at the
                             // method's top turns too deep an include chain into a file error
                             // instead of unbounded recursion. The included lines reach Text under

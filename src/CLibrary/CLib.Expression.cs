@@ -402,7 +402,7 @@ namespace CLibrary
                     // that case it is typed as Unknown.
                     if (!IdTable.ContainsKey(list.Text) && !ImplictFunction)
                         throw new CException(String.Format(CMsg.UndefId, list.Text), ErrorCode.変数不正);
-                    val.Type = (Type)(IdTable.ContainsKey(list.Text) ? IdTable[list.Text].Type : Type.Unknown);
+                    val.Type = IdTable.ContainsKey(list.Text) ? IdTable[list.Text].Type : Type.Unknown;
                     list.MoveNext();
                     break;
                 case Type.LParen:

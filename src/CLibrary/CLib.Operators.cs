@@ -99,11 +99,8 @@ namespace CLibrary
 
         private void SwapVal(ref CalcObj val1, ref CalcObj val2)
         {
-            // Both references are copied first so the exchange works even when the caller passes
-            // the same variable twice.
             CalcObj v = val1;
-            CalcObj w = val2;
-            val1 = w;
+            val1 = val2;
             val2 = v;
         }
 
@@ -248,8 +245,7 @@ namespace CLibrary
             if (val1.ExpType == Type.ConstExp && val2.ExpType == Type.VarExp)
             {
                 CalcObj tmp1 = val1;
-                CalcObj tmp2 = val2;
-                val1 = tmp2;
+                val1 = val2;
                 val2 = tmp1;
 
                 // When the operands are swapped, the operator is mirrored to keep the meaning: "<"
@@ -304,8 +300,7 @@ namespace CLibrary
             if (val1.ExpType == Type.ConstExp && val2.ExpType == Type.VarExp)
             {
                 CalcObj tmp1 = val1;
-                CalcObj tmp2 = val2;
-                val1 = tmp2;
+                val1 = val2;
                 val2 = tmp1;
             }
 

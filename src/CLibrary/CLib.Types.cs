@@ -302,7 +302,7 @@ public partial class CLib
 			if (Current().Type == Type.Val && Current().ToVal().Type == Type.String)
 			{
 				ListIniVals values = new ListIniVals();
-				CalcObj cobj = (CalcObj)Current().ToVal();
+				CalcObj cobj = Current().ToVal();
 				for (int i = 0; i < Pos; i++) { values.Add(this[i]); }
 				byte[] bytes = Encode.Str2Bin(cobj.Text, Encode.Encoding.SJIS);
 				// cnt is the array length, with 0 meaning unsized. Bytes beyond a nonzero length
