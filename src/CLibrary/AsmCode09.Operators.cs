@@ -179,14 +179,14 @@ namespace CLibrary
 				val.Asm.Add( " pshs d" );
 			}
 			/// <summary>
-			/// Conditional expression. On a zero condition the code jumps to tlabel, which holds
-			/// the false-branch code despite its name, and flabel marks the join point. Each branch
+			/// Conditional expression. On a zero condition the code jumps to elselabel, which holds
+			/// the false-branch code, and endlabel marks the join point. Each branch
 			/// leaves its value in registers so it can be pushed once after the join.
 			/// </summary>
 			public override void AddIfCode( ref CalcObj val, ref CalcObj tval, ref CalcObj fval )
 			{
-				string tlabel="_l"+( labelno++ ).ToString( "d6" );
-				string flabel="_l"+( labelno++ ).ToString( "d6" );
+				string elselabel="_l"+( labelno++ ).ToString( "d6" );
+				string endlabel="_l"+( labelno++ ).ToString( "d6" );
 				DType dt;
 				switch ( dt=val.GetValueType() ) {
 				case DType.Char:
@@ -197,13 +197,13 @@ namespace CLibrary
 				case DType.Enum:
 					val.Asm.Add( " puls d" );
 					val.Asm.Add( " sub@d #$0000" );
-					val.Asm.Add( " lbeq " + tlabel );
+					val.Asm.Add( " lbeq " + elselabel );
 					break;
 				case DType.Long:
 				case DType.ULong:
 					val.Asm.Add( " puls d,x" );
 					val.Asm.Add( " lbsr _TST32" );
-					val.Asm.Add( " lbeq " + tlabel );
+					val.Asm.Add( " lbeq " + elselabel );
 					break;
 				case DType.Float:
 				case DType.Double:
@@ -214,7 +214,7 @@ namespace CLibrary
 					val.Asm.Add( " ldb ,s" );
 					val.Asm.Add( " sex" );
 					val.Asm.Add( " lea@s @s+" + ((dt== DType.Float)?4:8).ToString() );
-					val.Asm.Add( " lbeq " + tlabel );
+					val.Asm.Add( " lbeq " + elselabel );
 					break;
 				default:
 					throw new CException( string.Format( CMsg.ExpressionSyntaxError, val.Text ) , ErrorCode.式不正 );
@@ -228,14 +228,14 @@ namespace CLibrary
 				case DType.Enum:
 					val.Asm.Add( tval.Asm );
 					val.Asm.Add( " puls d" );
-					val.Asm.Add( " lbra " + flabel );
+					val.Asm.Add( " lbra " + endlabel );
 					break;
 				case DType.Long:
 				case DType.ULong:
 				case DType.Float:
 					val.Asm.Add( tval.Asm );
 					val.Asm.Add( " puls d,x" );
-					val.Asm.Add( " lbra " + flabel );
+					val.Asm.Add( " lbra " + endlabel );
 					break;
 				case DType.Double:
 				case DType.LDouble:
@@ -246,11 +246,11 @@ namespace CLibrary
 						val.Asm.Add( " puls d,x" );
 						val.Asm.Add( " puls d,x" );
 					}
-					val.Asm.Add( " lbra " + flabel );
+					val.Asm.Add( " lbra " + endlabel );
 					break;
 				case DType.Void:
 					val.Asm.Add( tval.Asm );
-					val.Asm.Add( " lbra " + flabel );
+					val.Asm.Add( " lbra " + endlabel );
 					break;
 				default:
 					throw new CException( string.Format( CMsg.ExpressionSyntaxError, val.Text ) , ErrorCode.式不正 );
@@ -262,10 +262,10 @@ namespace CLibrary
 				case DType.UInt:
 				case DType.Pointer:
 				case DType.Enum:
-					val.Asm.Add( tlabel+" equ *" );
+					val.Asm.Add( elselabel+" equ *" );
 					val.Asm.Add( fval.Asm );
 					val.Asm.Add( " puls d" );
-					val.Asm.Add( flabel+" equ *" );
+					val.Asm.Add( endlabel+" equ *" );
 					// A void true branch pushes nothing, so the false branch must not push either,
 					// or the stack would differ between the two paths.
 					if ( tval.GetValueType()!=DType.Void ) {
@@ -275,28 +275,28 @@ namespace CLibrary
 				case DType.Long:
 				case DType.ULong:
 				case DType.Float:
-					val.Asm.Add( tlabel+" equ *" );
+					val.Asm.Add( elselabel+" equ *" );
 					val.Asm.Add( fval.Asm );
 					val.Asm.Add( " puls d,x" );
-					val.Asm.Add( flabel+" equ *" );
+					val.Asm.Add( endlabel+" equ *" );
 					if ( tval.GetValueType()!=DType.Void ) {
 						val.Asm.Add( " pshs d,x" );
 					}
 					break;
 				case DType.Double:
 				case DType.LDouble:
-					val.Asm.Add( tlabel+" equ *" );
+					val.Asm.Add( elselabel+" equ *" );
 					val.Asm.Add( fval.Asm );
 					if ( tval.GetValueType()== DType.Void ) {
 						val.Asm.Add( " puls d,x" );
 						val.Asm.Add( " puls d,x" );
 					}
-					val.Asm.Add( flabel+" equ *" );
+					val.Asm.Add( endlabel+" equ *" );
 					break;
 				case DType.Void:
-					val.Asm.Add( tlabel+" equ *" );
+					val.Asm.Add( elselabel+" equ *" );
 					val.Asm.Add( fval.Asm );
-					val.Asm.Add( flabel+" equ *" );
+					val.Asm.Add( endlabel+" equ *" );
 					break;
 				default:
 					throw new CException( string.Format( CMsg.ExpressionSyntaxError, val.Text ) , ErrorCode.式不正 );

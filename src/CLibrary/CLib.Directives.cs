@@ -694,14 +694,14 @@ namespace CLibrary
             // others need true or false, in any case.
             while (list.Type == Type.Identifier)
             {
-                Token var = list.Current();
+                Token key = list.Current();
                 list.MoveNext();
-                if (var.Type != Type.Identifier || !list.IsToken(Type.Assign))
+                if (key.Type != Type.Identifier || !list.IsToken(Type.Assign))
                 {
-                    throw new CException(string.Format(CMsg.SyntaxError, var.Text), ErrorCode.文法不正);
+                    throw new CException(string.Format(CMsg.SyntaxError, key.Text), ErrorCode.文法不正);
                 }
                 list.MoveNext();
-                switch (var.Text.ToLower())
+                switch (key.Text.ToLower())
                 {
                     case "start":
                         start = Calc(ref list);
@@ -846,7 +846,7 @@ namespace CLibrary
         private int Parse()
         {
             TokenList plist = new TokenList(List);
-            AsmList astlist = new AsmList();
+            AsmList asmlist = new AsmList();
             int unitnum = 0;
             labelno = 0;
 
@@ -875,7 +875,7 @@ namespace CLibrary
                 Pass();
 
                 unitnum++;
-                astlist.Add(new AsmList(AsmLines));
+                asmlist.Add(new AsmList(AsmLines));
                 Dictionary<string, Symbol> unitdic = new Dictionary<string, Symbol>();
                 // Only the first symbol with a given StaticKey is kept for each unit, so a name
                 // declared more than once in one unit is gathered only once.
@@ -889,7 +889,7 @@ namespace CLibrary
                 }
                 IdTables.Add(unitdic);
             } while (!plist.IsToken(Type.Null));
-            AsmLines = astlist;
+            AsmLines = asmlist;
             return GetErrStatus();
         }
 

@@ -459,10 +459,10 @@ namespace CLibrary
                         // a[i] is rewritten as *(a + i), so index scaling and the type of the
                         // element come from pointer addition and dereference.
                         var array = new TokenTree(new Token(0, "*", Type.Pointer, DType.Int, 0, list.Line, list.Location));
-                        var arrow = new TokenTree(new Token(0, "+", Type.Arithmetic, DType.Int, 0, list.Line, list.Location));
-                        arrow.Node.Add(value);
-                        { string tmp; arrow.Node.Add(GetExpression(ref list, true, out tmp)); }
-                        array.Node.Add(arrow);
+                        var plus = new TokenTree(new Token(0, "+", Type.Arithmetic, DType.Int, 0, list.Line, list.Location));
+                        plus.Node.Add(value);
+                        { string tmp; plus.Node.Add(GetExpression(ref list, true, out tmp)); }
+                        array.Node.Add(plus);
                         if (!list.IsToken(Type.RBracket))
                             throw new CException(string.Format(CMsg.ExpressionSyntaxError, CMsg.BracketUnmatch), ErrorCode.式不正);
                         list.MoveNext();

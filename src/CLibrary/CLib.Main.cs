@@ -688,10 +688,10 @@ namespace CLibrary{
             // table of handlers) count as used even if they are never called directly.
             foreach (var item in ppfunc) {
                 var list = GetInivalList(item.ToVar().Inivals);
-                foreach (var var in list) {
-                    if (ft.ContainsKey(var) && !used.Contains(var)) {
-                        used.Add(var);
-                        GetUsedFunction(var, ft, ref used);
+                foreach (var name in list) {
+                    if (ft.ContainsKey(name) && !used.Contains(name)) {
+                        used.Add(name);
+                        GetUsedFunction(name, ft, ref used);
                     }
                 }
             }

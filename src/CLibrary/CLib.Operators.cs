@@ -167,7 +167,7 @@ namespace CLibrary
             // directly. Every other type compares the values truncated to long and uses
             // _bhi/_blo/_bhs/_bls.
             DType type = val.GetValueType();
-            bool isFloat = type.Equals(DType.Char)
+            bool isSigned = type.Equals(DType.Char)
                 || type.Equals(DType.Int) || type.Equals(DType.Enum)
                 || type.Equals(DType.Long) || type.Equals(DType.Float)
                 || type.Equals(DType.Double) || type.Equals(DType.LDouble);
@@ -186,28 +186,28 @@ namespace CLibrary
                         "_bne" : "_bne"; //キャスト阻止
 
                 case ">":
-                    if (isFloat)
+                    if (isSigned)
                         return (val.Value = val.Value > val2.Value ? 1 : 0) == 0 ? "_bgt" : "_bgt";
 
                     return (val.Value = (long)val.Value > (long)val2.Value ? 1 : 0) == 0 ?
                         "_bhi" : "_bhi";
 
                 case "<":
-                    if (isFloat)
+                    if (isSigned)
                         return (val.Value = val.Value < val2.Value ? 1 : 0) == 0 ? "_blt" : "_blt";
 
                     return (val.Value = (long)val.Value < (long)val2.Value ? 1 : 0) == 0 ?
                         "_blo" : "_blo";
 
                 case ">=":
-                    if (isFloat)
+                    if (isSigned)
                         return (val.Value = val.Value >= val2.Value ? 1 : 0) == 0 ? "_bge" : "_bge";
 
                     return (val.Value = (long)val.Value >= (long)val2.Value ? 1 : 0) == 0 ?
                         "_bhs" : "_bhs";
 
                 case "<=":
-                    if (isFloat)
+                    if (isSigned)
                         return (val.Value = val.Value <= val2.Value ? 1 : 0) == 0 ? "_ble" : "_ble";
 
                     return (val.Value = (long)val.Value <= (long)val2.Value ? 1 : 0) == 0 ?
@@ -735,16 +735,16 @@ namespace CLibrary
                 v.DataType = DType.Int;
                 v.Omit = true;
                 v.Structure.Add("()", Type.Function, exp.Node[0].Line);
-                Symbol i = new Symbol(Type.Proto, v);
-                IdTable.Root().Add(v.Name, i);
+                Symbol sym = new Symbol(Type.Proto, v);
+                IdTable.Root().Add(v.Name, sym);
                 if (IdTable.Level > 1)
-                    IdTable.Add(v.Name, i);
+                    IdTable.Add(v.Name, sym);
                 ErrAdd(exp.Node[0].Line, ErrorCode.関数不正, WARNING, WarningLevel1,
                     String.Format(CMsg.UndefFuncCall, exp.Node[0].Text));
             }
 
             CalcObj val = CalcVarExp(exp.Node[0]);
-            int param = 0;
+            int pbytes = 0;
             // A function pointer is shifted once to reach the function. The shift after the check
             // then yields the return type.
             if (val.IsPointer())
@@ -758,18 +758,18 @@ namespace CLibrary
                     String.Format(CMsg.ParamsUnmatch, val.Text));
 
             //順番に注意
-            List<Symbol> id = val.Param.Values.ToList();
-            List<String> w = new List<string>();
+            List<Symbol> prm = val.Param.Values.ToList();
+            List<String> pasm = new List<string>();
             // Arguments are evaluated and pushed from last to first. Node[0] is the callee, so
-            // argument i pairs with parameter id[i - 1].
+            // argument i pairs with parameter prm[i - 1].
             for (int i = exp.Node.Count - 1; i > 0; i--)
             {
                 CalcObj p = CalcVarExp(exp.Node[i]);
 
                 //引数と仮引数の突き合わせ
-                if (id.Count >= i)
+                if (prm.Count >= i)
                 {
-                    VarInfo v = id[i - 1].ToVar();
+                    VarInfo v = prm[i - 1].ToVar();
 
                     if (v.IsStruct() || p.IsStruct())
                         if (!v.Tagkey.Equals(p.Tagkey))
@@ -811,9 +811,9 @@ namespace CLibrary
                     }
                 }
 
-                Code.AddFuncCallPushCode(ref p, ref w, ref param);
+                Code.AddFuncCallPushCode(ref p, ref pasm, ref pbytes);
             }
-            Code.AddFuncCallCode(ref val, ref w, param);
+            Code.AddFuncCallCode(ref val, ref pasm, pbytes);
             return val;
         }
 
@@ -853,22 +853,22 @@ namespace CLibrary
             {
                 case Type.FuncPtr:
                 case Type.Var:
-                    VarInfo i = info.Member[exp.Node[1].Text].ToVar();
+                    VarInfo mem = info.Member[exp.Node[1].Text].ToVar();
                     val.Type = Type.Val;
                     val.Text = exp.Node[1].Text;
-                    val.DataType = i.DataType;
-                    val.Tagkey = i.Tagkey;
-                    val.Const = i.Const;
-                    val.Omit = i.Omit;
-                    val.Param = i.Param;
+                    val.DataType = mem.DataType;
+                    val.Tagkey = mem.Tagkey;
+                    val.Const = mem.Const;
+                    val.Omit = mem.Omit;
+                    val.Param = mem.Param;
                     val.ExpType = Type.VarExp;
 
-                    val.Structure = i.Structure;
+                    val.Structure = mem.Structure;
                     val.Line = exp.Line;
 
                     // exp.Left is passed through, so the member code can differ when the member is
                     // an assignment target.
-                    val.Asm.Add(Code.GetMemberCode(i, exp.Left), true);
+                    val.Asm.Add(Code.GetMemberCode(mem, exp.Left), true);
                     return val;
 
                 case Type.Bit:

@@ -237,14 +237,14 @@ namespace CLibrary
             IdTable.Push();          //0 for global
             foreach (Dictionary<string, Symbol> dic in IdTables)
             {
-                foreach (Symbol ii in dic.Values.ToList())
+                foreach (Symbol sym in dic.Values.ToList())
                 {
-                    VarInfo vi = ii.ToVar();
+                    VarInfo vi = sym.ToVar();
                     if (!IdTable.Root().ContainsKey(vi.StaticKey))
                     {
                         // For a global, Offset holds its byte size, not a stack position.
                         vi.Offset = vi.GetBytes();
-                        IdTable.Root().Add(vi.StaticKey, ii);
+                        IdTable.Root().Add(vi.StaticKey, sym);
 
                     }
                     else

@@ -487,10 +487,10 @@ public partial class CLib
 			if (text.StartsWith("*") || text.Trim().StartsWith(";")) { this.Label = text;this.Command = "";this.Operand = "";this.suffix = false; return; }
 			// The "_" prefix stops RemoveEmptyEntries from dropping an empty label. Text that
 			// starts with a space therefore gives Label "" and the command in the second field.
-			var variable = ("_" + text).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-			Label = variable[0].Substring(1);
-			Command = variable.Length > 1 && !variable[1].StartsWith(CLib.ASMMSG) ? variable[1] : "";
-			Operand = variable.Length > 2 && !variable[2].StartsWith(CLib.ASMMSG) ? variable[2] : "";
+			var words = ("_" + text).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+			Label = words[0].Substring(1);
+			Command = words.Length > 1 && !words[1].StartsWith(CLib.ASMMSG) ? words[1] : "";
+			Operand = words.Length > 2 && !words[2].StartsWith(CLib.ASMMSG) ? words[2] : "";
 			// If the text already carries a ";_Line=" tag, that source line is reused instead of
 			// being looked up again.
 			if (Regex.IsMatch(text, @";_Line=\d{6}")) { this.suffix = true;this.line = int.Parse(text.Substring(text.LastIndexOf(ASMMSG) + ASMMSG.Length)); }
