@@ -112,7 +112,7 @@ namespace CLibrary
             {
                 string tag = Tag;
 
-                // タグのなしの場合はこちら Example struct { int a; } var; (no tag) であり _t0000
+                // タグのなしの場合はこちら Example struct { int a; } var; (no tag) であり _t000000
                 if (Regex.IsMatch(Tag, @"_t\d{6}")) {
                     tag = "(no tag)";
                 }

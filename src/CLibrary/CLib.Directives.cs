@@ -272,7 +272,7 @@ namespace CLibrary
                                 throw new CException(string.Format(CMsg.DefineSyntaxError, list.Text), ErrorCode.文法不正);
                             }
                             macro = list.Text;
-                            // Redefining a macro only gives a warning (the -1 level) and still
+                            // Redefining a macro only gives a warning (WARNING) and still
                             // goes ahead. The old entries are removed first so that the Add calls
                             // below do not throw on a duplicate key.
                             if (DefineTable.ContainsKey(macro))
