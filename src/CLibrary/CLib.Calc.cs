@@ -97,7 +97,7 @@ namespace CLibrary
             obj.DataType = DType.Char;
             // The array length counts the terminating NUL, so "abc" becomes char[4].
             obj.Structure.Add(string.Format("[{0}]", exp.Text.Length + 1), Type.Array,
-                                DType.Int, (double)exp.Text.Length + 1, exp.Line, exp.Location);
+                                DType.Int, exp.Text.Length + 1, exp.Line, exp.Location);
 
             obj.Text = exp.Text;
             obj.ExpType = Type.VarExp;
@@ -630,9 +630,9 @@ namespace CLibrary
             }
             catch (CException exp)
             {
-                // A failure here is recorded as an error with column -2 instead of stopping the
+                // A failure here is recorded as an ERROR entry instead of stopping the
                 // analysis, so the error status is still returned.
-                ErrAdd(exp.Line, exp.Code, -2, -2, exp.Message);
+                ErrAdd(exp.Line, exp.Code, ERROR, ERROR, exp.Message);
             }
             return GetErrStatus();
         }

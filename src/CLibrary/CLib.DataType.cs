@@ -117,7 +117,7 @@ namespace CLibrary {
                                         throw new CException(string.Format(CMsg.IllegalDataType, id.Name), ErrorCode.文法不正, list.PrevToken().Line);
                                     }
                                     if (ds.DeclareData.Contains(Type.DType, "signed")) {
-                                        ErrAdd(list.PrevToken().Line, ErrorCode.データ型不正, -1, 3, string.Format(CMsg.IgnoreSignedBit, id.Name));
+                                        ErrAdd(list.PrevToken().Line, ErrorCode.データ型不正, WARNING, WarningLevel3, string.Format(CMsg.IgnoreSignedBit, id.Name));
                                     }
                                     if (id.Structure.Count() > 0) throw new CException(string.Format(CMsg.InvalidBitPointer, id.Name), ErrorCode.文法不正, list.PrevToken().Line);
                                     // Bit fields are packed into single bytes, so a width over 8
@@ -222,7 +222,7 @@ namespace CLibrary {
             } else if (list.IsToken(Type.LCurl)) {
                 tag = "_t" + (labelno++).ToString("d6");
             } else {
-                throw new CException(string.Format(string.Format(CMsg.DeclareSyntaxError, list.PrevToken().Text)), ErrorCode.文法不正);
+                throw new CException(string.Format(CMsg.DeclareSyntaxError, list.PrevToken().Text), ErrorCode.文法不正);
             }
 
             // memberリスト
@@ -257,7 +257,7 @@ namespace CLibrary {
             // storage class.
             ds.Class = ""; // class==typedef
             if (list.IsToken(Type.SemiColon) || list.IsToken(Type.RCurl) || list.IsToken(Type.Null)) {
-                ErrAdd(list.PrevToken().Line, ErrorCode.文法不正, -1, 3, CMsg.NoSynonym);
+                ErrAdd(list.PrevToken().Line, ErrorCode.文法不正, WARNING, WarningLevel3, CMsg.NoSynonym);
                 return;
             }
             while (!list.IsToken(Type.SemiColon) && !list.IsToken(Type.RCurl) && !list.IsToken(Type.Null)) {
@@ -603,7 +603,7 @@ namespace CLibrary {
                 if (id.Structure.Count() > 0 && id.Structure[0].Type == Type.Array && !id.Structure.Contains(Type.Pointer)) throw new CException(string.Format(CMsg.InvalidFuncArray, id.Name), ErrorCode.文法不正);
                 id.DeclareId.Add(list.Current());
                 list.MoveNext();
-                id.Type = id.Structure.Contains(Type.Pointer) ? id.Type = Type.FuncPtr : Type.Function;
+                id.Type = id.Structure.Contains(Type.Pointer) ? Type.FuncPtr : Type.Function;
                 id.Structure.Add("()", Type.Function, 1);
                 // The parameter tokens are copied into DeclareId, and then the position is rolled
                 // back so that Split can parse the same tokens as parameters.

@@ -49,7 +49,7 @@ namespace CLibrary
                 catch (CException e)
                 {
                     TextAdd(clist, filename, pos, unit);
-                    ErrAdd(Text.Count() - 1, e.Code, -2, -2, e.Message);
+                    ErrAdd(Text.Count() - 1, e.Code, ERROR, ERROR, e.Message);
                     clist = "";
                     continue;
                 }
@@ -92,7 +92,7 @@ namespace CLibrary
                     catch (CException e)
                     {
                         TextAdd(clist, filename, pos, unit);
-                        ErrAdd(Text.Count() - 1, e.Code, -2, -2, e.Message);
+                        ErrAdd(Text.Count() - 1, e.Code, ERROR, ERROR, e.Message);
                         clist = "";
                     }
                 }
@@ -142,7 +142,7 @@ namespace CLibrary
                     catch (CException e)
                     {
                         TextAdd(clist, filename, pos, unit);
-                        ErrAdd(Text.Count() - 1, e.Code, -2, -2, e.Message);
+                        ErrAdd(Text.Count() - 1, e.Code, ERROR, ERROR, e.Message);
                         clist = "";
                     }
                 }
@@ -205,7 +205,7 @@ namespace CLibrary
                     catch (CException e)
                     {
                         TextAdd(clist, filename, pos, unit);
-                        ErrAdd(Text.Count() - 1, e.Code, -2, -2, e.Message);
+                        ErrAdd(Text.Count() - 1, e.Code, ERROR, ERROR, e.Message);
                         clist = "";
                     }
                 }
@@ -214,7 +214,7 @@ namespace CLibrary
                     if (ifstack.Count == 0 || ifstack.Peek().Else)
                     {
                         TextAdd(clist, filename, pos, unit);
-                        ErrAdd(Text.Count() - 1, ErrorCode.条件コンパイル不正, -2, -2, CMsg.ElseWithoutConditionalIf);
+                        ErrAdd(Text.Count() - 1, ErrorCode.条件コンパイル不正, ERROR, ERROR, CMsg.ElseWithoutConditionalIf);
                         clist = "";
                     }
                     else
@@ -249,7 +249,7 @@ namespace CLibrary
                     if (ifstack.Count == 0)
                     {
                         TextAdd(clist, filename, pos, unit);
-                        ErrAdd(Text.Count() - 1, ErrorCode.条件コンパイル不正, -2, -2, CMsg.EndWithoutConditionalIf);
+                        ErrAdd(Text.Count() - 1, ErrorCode.条件コンパイル不正, ERROR, ERROR, CMsg.EndWithoutConditionalIf);
                         clist = "";
                     }
                     else
@@ -272,13 +272,13 @@ namespace CLibrary
                                 throw new CException(string.Format(CMsg.DefineSyntaxError, list.Text), ErrorCode.文法不正);
                             }
                             macro = list.Text;
-                            // Redefining a macro only gives a warning (the -1 level) and still
+                            // Redefining a macro only gives a warning (WARNING) and still
                             // goes ahead. The old entries are removed first so that the Add calls
                             // below do not throw on a duplicate key.
                             if (DefineTable.ContainsKey(macro))
                             {
                                 TextAdd(clist, filename, pos, unit);
-                                ErrAdd(Text.Count() - 1, ErrorCode.マクロ不正, -1, 3, string.Format(CMsg.DefineReplaced, macro));
+                                ErrAdd(Text.Count() - 1, ErrorCode.マクロ不正, WARNING, WarningLevel3, string.Format(CMsg.DefineReplaced, macro));
                             }
                             DeleteDefine(macro);
                             int num = -1;
@@ -339,7 +339,7 @@ namespace CLibrary
                                         // ADD(a,b) a+b", a gets 0 and b gets 1, and RebuildDefine
                                         // swaps in paramtable[0] and paramtable[1].
                                         macrolist[macrolist.Count() - 1].Type = Type.Macro;
-                                        macrolist[macrolist.Count() - 1].Value = (double)macroparam[list[j].Text];
+                                        macrolist[macrolist.Count() - 1].Value = macroparam[list[j].Text];
                                     }
                                 }
                             }
@@ -381,7 +381,7 @@ namespace CLibrary
                         catch (CException e)
                         {
                             TextAdd(clist, filename, pos, unit);
-                            ErrAdd(Text.Count() - 1, e.Code, -2, -2, e.Message);
+                            ErrAdd(Text.Count() - 1, e.Code, ERROR, ERROR, e.Message);
                             clist = "";
                         }
                     }
@@ -391,14 +391,14 @@ namespace CLibrary
                         if (list.IsToken(Type.Null))
                         {
                             TextAdd(clist, filename, pos, unit);
-                            ErrAdd(Text.Count() - 1, ErrorCode.文法不正, -1, 3, CMsg.NoIdentifier);
+                            ErrAdd(Text.Count() - 1, ErrorCode.文法不正, WARNING, WarningLevel3, CMsg.NoIdentifier);
                             clist = "";
                             continue;
                         }
                         else if (!list.IsToken(Type.Identifier))
                         {
                             TextAdd(clist, filename, pos, unit);
-                            ErrAdd(Text.Count() - 1, ErrorCode.文法不正, -2, -2, string.Format(CMsg.DefineSyntaxError, list.Text));
+                            ErrAdd(Text.Count() - 1, ErrorCode.文法不正, ERROR, ERROR, string.Format(CMsg.DefineSyntaxError, list.Text));
                             clist = "";
                             continue;
                         }
@@ -415,7 +415,7 @@ namespace CLibrary
                         catch (CException e)
                         {
                             TextAdd(clist, filename, pos, unit);
-                            ErrAdd(Text.Count() - 1, e.Code, -2, -2, e.Message);
+                            ErrAdd(Text.Count() - 1, e.Code, ERROR, ERROR, e.Message);
                             break;
                         }
                         clist = "";
@@ -424,13 +424,13 @@ namespace CLibrary
                     {
                         // #error ends preprocessing of this file right away with -2.
                         TextAdd(clist, filename, pos, unit);
-                        ErrAdd(Text.Count() - 1, ErrorCode.コンパイル不正, -2, -2, list.Text);
-                        return -2;
+                        ErrAdd(Text.Count() - 1, ErrorCode.コンパイル不正, ERROR, ERROR, list.Text);
+                        return ERROR;
                     }
                     else if (list.IsToken(Type.Warning))
                     {
                         TextAdd(clist, filename, pos, unit);
-                        ErrAdd(Text.Count() - 1, ErrorCode.コンパイル不正, -1, 5, list.Text);
+                        ErrAdd(Text.Count() - 1, ErrorCode.コンパイル不正, WARNING, WarningLevel5, list.Text);
                         list.MoveNext();
                         clist = "";
                     }
@@ -460,7 +460,7 @@ namespace CLibrary
                         catch (CException e)
                         {
                             TextAdd(clist, filename, pos, unit);
-                            ErrAdd(Text.Count() - 1, e.Code, -2, -2, e.Message);
+                            ErrAdd(Text.Count() - 1, e.Code, ERROR, ERROR, e.Message);
                             clist = "";
                         }
                     }
@@ -474,7 +474,7 @@ namespace CLibrary
                             {
                                 throw new CException(CMsg.BadFileName, ErrorCode.ファイル不正);
                             }
-                            path = GetFilePath(path, path.StartsWith("<") ? true : false);
+                            path = GetFilePath(path, path.StartsWith("<"));
                             // Each nested include raises nest by one, and the guard at the
                             // method's top turns too deep an include chain into a file error
                             // instead of unbounded recursion. The included lines reach Text under
@@ -486,8 +486,8 @@ namespace CLibrary
                         catch (Exception e)
                         {
                             TextAdd(clist, filename, pos, unit);
-                            ErrAdd(Text.Count() - 1, ErrorCode.ファイル不正, -2, -2, e.Message);
-                            return -2;
+                            ErrAdd(Text.Count() - 1, ErrorCode.ファイル不正, ERROR, ERROR, e.Message);
+                            return ERROR;
                         }
                     }
                     else
@@ -694,14 +694,14 @@ namespace CLibrary
             // others need true or false, in any case.
             while (list.Type == Type.Identifier)
             {
-                Token var = list.Current();
+                Token key = list.Current();
                 list.MoveNext();
-                if (var.Type != Type.Identifier || !list.IsToken(Type.Assign))
+                if (key.Type != Type.Identifier || !list.IsToken(Type.Assign))
                 {
-                    throw new CException(string.Format(CMsg.SyntaxError, var.Text), ErrorCode.文法不正);
+                    throw new CException(string.Format(CMsg.SyntaxError, key.Text), ErrorCode.文法不正);
                 }
                 list.MoveNext();
-                switch (var.Text.ToLower())
+                switch (key.Text.ToLower())
                 {
                     case "start":
                         start = Calc(ref list);
@@ -846,7 +846,7 @@ namespace CLibrary
         private int Parse()
         {
             TokenList plist = new TokenList(List);
-            AsmList astlist = new AsmList();
+            AsmList asmlist = new AsmList();
             int unitnum = 0;
             labelno = 0;
 
@@ -875,7 +875,7 @@ namespace CLibrary
                 Pass();
 
                 unitnum++;
-                astlist.Add(new AsmList(AsmLines));
+                asmlist.Add(new AsmList(AsmLines));
                 Dictionary<string, Symbol> unitdic = new Dictionary<string, Symbol>();
                 // Only the first symbol with a given StaticKey is kept for each unit, so a name
                 // declared more than once in one unit is gathered only once.
@@ -889,7 +889,7 @@ namespace CLibrary
                 }
                 IdTables.Add(unitdic);
             } while (!plist.IsToken(Type.Null));
-            AsmLines = astlist;
+            AsmLines = asmlist;
             return GetErrStatus();
         }
 
@@ -941,7 +941,7 @@ namespace CLibrary
             {
                 // The first error stops the rest of this unit. The functions compiled before it
                 // stay in AsmLines.
-                ErrAdd(e.Line, e.Code, -2, -2, e.Message);
+                ErrAdd(e.Line, e.Code, ERROR, ERROR, e.Message);
             }
             if (RemoveUnused)
             {

@@ -99,11 +99,8 @@ namespace CLibrary
 
         private void SwapVal(ref CalcObj val1, ref CalcObj val2)
         {
-            // Both references are copied first so the exchange works even when the caller passes
-            // the same variable twice.
             CalcObj v = val1;
-            CalcObj w = val2;
-            val1 = w;
+            val1 = val2;
             val2 = v;
         }
 
@@ -170,7 +167,7 @@ namespace CLibrary
             // directly. Every other type compares the values truncated to long and uses
             // _bhi/_blo/_bhs/_bls.
             DType type = val.GetValueType();
-            bool isFloat = type.Equals(DType.Char)
+            bool isSigned = type.Equals(DType.Char)
                 || type.Equals(DType.Int) || type.Equals(DType.Enum)
                 || type.Equals(DType.Long) || type.Equals(DType.Float)
                 || type.Equals(DType.Double) || type.Equals(DType.LDouble);
@@ -189,28 +186,28 @@ namespace CLibrary
                         "_bne" : "_bne"; //キャスト阻止
 
                 case ">":
-                    if (isFloat)
+                    if (isSigned)
                         return (val.Value = val.Value > val2.Value ? 1 : 0) == 0 ? "_bgt" : "_bgt";
 
                     return (val.Value = (long)val.Value > (long)val2.Value ? 1 : 0) == 0 ?
                         "_bhi" : "_bhi";
 
                 case "<":
-                    if (isFloat)
+                    if (isSigned)
                         return (val.Value = val.Value < val2.Value ? 1 : 0) == 0 ? "_blt" : "_blt";
 
                     return (val.Value = (long)val.Value < (long)val2.Value ? 1 : 0) == 0 ?
                         "_blo" : "_blo";
 
                 case ">=":
-                    if (isFloat)
+                    if (isSigned)
                         return (val.Value = val.Value >= val2.Value ? 1 : 0) == 0 ? "_bge" : "_bge";
 
                     return (val.Value = (long)val.Value >= (long)val2.Value ? 1 : 0) == 0 ?
                         "_bhs" : "_bhs";
 
                 case "<=":
-                    if (isFloat)
+                    if (isSigned)
                         return (val.Value = val.Value <= val2.Value ? 1 : 0) == 0 ? "_ble" : "_ble";
 
                     return (val.Value = (long)val.Value <= (long)val2.Value ? 1 : 0) == 0 ?
@@ -240,7 +237,7 @@ namespace CLibrary
             // The operator text replaces "<-" in the message.
             if (val1.IsPointerOrArray() || val2.IsPointerOrArray())
                 if (!val1.Compare(val2))
-                    ErrAdd(op.Line, ErrorCode.データ型不正, -1, 2,
+                    ErrAdd(op.Line, ErrorCode.データ型不正, WARNING, WarningLevel2,
                         String.Format(CMsg.PointerUnmatch, val1.GetString(), val2.GetString())
                             .Replace("<-", op.Text));
 
@@ -248,8 +245,7 @@ namespace CLibrary
             if (val1.ExpType == Type.ConstExp && val2.ExpType == Type.VarExp)
             {
                 CalcObj tmp1 = val1;
-                CalcObj tmp2 = val2;
-                val1 = tmp2;
+                val1 = val2;
                 val2 = tmp1;
 
                 // When the operands are swapped, the operator is mirrored to keep the meaning: "<"
@@ -304,8 +300,7 @@ namespace CLibrary
             if (val1.ExpType == Type.ConstExp && val2.ExpType == Type.VarExp)
             {
                 CalcObj tmp1 = val1;
-                CalcObj tmp2 = val2;
-                val1 = tmp2;
+                val1 = val2;
                 val2 = tmp1;
             }
 
@@ -472,7 +467,7 @@ namespace CLibrary
             // Storing a pointer to const in a pointer to non-const only adds a level-3 report
             // through ErrAdd. The assignment still proceeds.
             if (val1.IsPointer() && !val1.Const && val2.Const)
-                ErrAdd(val1.Line, ErrorCode.式不正, -1, 3,
+                ErrAdd(val1.Line, ErrorCode.式不正, WARNING, WarningLevel3,
                     String.Format(CMsg.CopyConstPointer, val2.Text));
 
             // A structure with a const member cannot be assigned as a whole. StructTable must
@@ -494,7 +489,7 @@ namespace CLibrary
                     String msg = String.Format(val1.IsFuncPointer() ?
                             CMsg.FunctionUnmatch : CMsg.PointerUnmatch,
                         val1.GetString(), val2.GetString());
-                    ErrAdd(op.Line, ErrorCode.データ型不正, -1, 2, msg);
+                    ErrAdd(op.Line, ErrorCode.データ型不正, WARNING, WarningLevel2, msg);
                 }
 
             //ポインタ代入は比較でやってるのでここで
@@ -740,16 +735,16 @@ namespace CLibrary
                 v.DataType = DType.Int;
                 v.Omit = true;
                 v.Structure.Add("()", Type.Function, exp.Node[0].Line);
-                Symbol i = new Symbol(Type.Proto, v);
-                IdTable.Root().Add(v.Name, i);
+                Symbol sym = new Symbol(Type.Proto, v);
+                IdTable.Root().Add(v.Name, sym);
                 if (IdTable.Level > 1)
-                    IdTable.Add(v.Name, i);
-                ErrAdd(exp.Node[0].Line, ErrorCode.関数不正, -1, 1,
+                    IdTable.Add(v.Name, sym);
+                ErrAdd(exp.Node[0].Line, ErrorCode.関数不正, WARNING, WarningLevel1,
                     String.Format(CMsg.UndefFuncCall, exp.Node[0].Text));
             }
 
             CalcObj val = CalcVarExp(exp.Node[0]);
-            int param = 0;
+            int pbytes = 0;
             // A function pointer is shifted once to reach the function. The shift after the check
             // then yields the return type.
             if (val.IsPointer())
@@ -759,34 +754,34 @@ namespace CLibrary
 
             val.Shift();
             if (!val.Omit && val.Param.Count != exp.Node.Count - 1)
-                ErrAdd(exp.Line, ErrorCode.関数不正, -1, 4,
+                ErrAdd(exp.Line, ErrorCode.関数不正, WARNING, WarningLevel4,
                     String.Format(CMsg.ParamsUnmatch, val.Text));
 
             //順番に注意
-            List<Symbol> id = val.Param.Values.ToList();
-            List<String> w = new List<string>();
+            List<Symbol> prm = val.Param.Values.ToList();
+            List<String> pasm = new List<string>();
             // Arguments are evaluated and pushed from last to first. Node[0] is the callee, so
-            // argument i pairs with parameter id[i - 1].
+            // argument i pairs with parameter prm[i - 1].
             for (int i = exp.Node.Count - 1; i > 0; i--)
             {
                 CalcObj p = CalcVarExp(exp.Node[i]);
 
                 //引数と仮引数の突き合わせ
-                if (id.Count >= i)
+                if (prm.Count >= i)
                 {
-                    VarInfo v = id[i - 1].ToVar();
+                    VarInfo v = prm[i - 1].ToVar();
 
                     if (v.IsStruct() || p.IsStruct())
                         if (!v.Tagkey.Equals(p.Tagkey))
                             throw new CException(CMsg.StructUnmatch, ErrorCode.データ型不正);
 
                     if (p.IsPointer() && p.Const && !v.Const)
-                        ErrAdd(exp.Line, ErrorCode.式不正, -1, 3,
+                        ErrAdd(exp.Line, ErrorCode.式不正, WARNING, WarningLevel3,
                             String.Format(CMsg.CopyConstPointer, p.Text));
 
                     if ((v.IsPointer() || p.IsPointerOrArray())
                         && !v.Compare(p))
-                        ErrAdd(exp.Line, ErrorCode.データ型不正, -1, 2,
+                        ErrAdd(exp.Line, ErrorCode.データ型不正, WARNING, WarningLevel2,
                             String.Format(CMsg.PointerUnmatch, v.GetString(), p.GetString()));
 
                     // The argument takes on the parameter's full type, so the pushed code matches
@@ -816,9 +811,9 @@ namespace CLibrary
                     }
                 }
 
-                Code.AddFuncCallPushCode(ref p, ref w, ref param);
+                Code.AddFuncCallPushCode(ref p, ref pasm, ref pbytes);
             }
-            Code.AddFuncCallCode(ref val, ref w, param);
+            Code.AddFuncCallCode(ref val, ref pasm, pbytes);
             return val;
         }
 
@@ -858,22 +853,22 @@ namespace CLibrary
             {
                 case Type.FuncPtr:
                 case Type.Var:
-                    VarInfo i = info.Member[exp.Node[1].Text].ToVar();
+                    VarInfo mem = info.Member[exp.Node[1].Text].ToVar();
                     val.Type = Type.Val;
                     val.Text = exp.Node[1].Text;
-                    val.DataType = i.DataType;
-                    val.Tagkey = i.Tagkey;
-                    val.Const = i.Const;
-                    val.Omit = i.Omit;
-                    val.Param = i.Param;
+                    val.DataType = mem.DataType;
+                    val.Tagkey = mem.Tagkey;
+                    val.Const = mem.Const;
+                    val.Omit = mem.Omit;
+                    val.Param = mem.Param;
                     val.ExpType = Type.VarExp;
 
-                    val.Structure = i.Structure;
+                    val.Structure = mem.Structure;
                     val.Line = exp.Line;
 
                     // exp.Left is passed through, so the member code can differ when the member is
                     // an assignment target.
-                    val.Asm.Add(Code.GetMemberCode(i, exp.Left), true);
+                    val.Asm.Add(Code.GetMemberCode(mem, exp.Left), true);
                     return val;
 
                 case Type.Bit:

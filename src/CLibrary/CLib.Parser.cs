@@ -237,14 +237,14 @@ namespace CLibrary
             IdTable.Push();          //0 for global
             foreach (Dictionary<string, Symbol> dic in IdTables)
             {
-                foreach (Symbol ii in dic.Values.ToList())
+                foreach (Symbol sym in dic.Values.ToList())
                 {
-                    VarInfo vi = ii.ToVar();
+                    VarInfo vi = sym.ToVar();
                     if (!IdTable.Root().ContainsKey(vi.StaticKey))
                     {
                         // For a global, Offset holds its byte size, not a stack position.
                         vi.Offset = vi.GetBytes();
-                        IdTable.Root().Add(vi.StaticKey, ii);
+                        IdTable.Root().Add(vi.StaticKey, sym);
 
                     }
                     else
@@ -252,8 +252,8 @@ namespace CLibrary
                         VarInfo prev = IdTable.Root()[vi.StaticKey].ToVar();
                         if (prev.Inivals.Count > 0 && vi.Inivals.Count > 0)
                         {
-                            ErrAdd(0, ErrorCode.リンク不正, -2, 0, string.Format(CMsg.MultiplyId, vi.Name));
-                            return -2;
+                            ErrAdd(0, ErrorCode.リンク不正, ERROR, 0, string.Format(CMsg.MultiplyId, vi.Name));
+                            return ERROR;
                         }
                         // A symbol declared with different sizes keeps the largest size in both
                         // entries, so the storage fits every declaration.
@@ -275,7 +275,7 @@ namespace CLibrary
             }
 
             Code.GenerateAsm();
-            return 0;
+            return NORMAL;
         }
 
         /// <summary>

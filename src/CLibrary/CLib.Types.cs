@@ -302,7 +302,7 @@ public partial class CLib
 			if (Current().Type == Type.Val && Current().ToVal().Type == Type.String)
 			{
 				ListIniVals values = new ListIniVals();
-				CalcObj cobj = (CalcObj)Current().ToVal();
+				CalcObj cobj = Current().ToVal();
 				for (int i = 0; i < Pos; i++) { values.Add(this[i]); }
 				byte[] bytes = Encode.Str2Bin(cobj.Text, Encode.Encoding.SJIS);
 				// cnt is the array length, with 0 meaning unsized. Bytes beyond a nonzero length
@@ -464,7 +464,7 @@ public partial class CLib
 				string str = "";
 				// The line number is zero-padded to six digits, so line 42 is written as "
 				// ;_Line=000042". The constructor's regex depends on this format.
-				if (suffix) { str = " " + ";_Line=" + line.ToString("d6"); }
+				if (suffix) { str = " " + ASMMSG + line.ToString("d6"); }
 				return str;
 			}
 		}
@@ -487,10 +487,10 @@ public partial class CLib
 			if (text.StartsWith("*") || text.Trim().StartsWith(";")) { this.Label = text;this.Command = "";this.Operand = "";this.suffix = false; return; }
 			// The "_" prefix stops RemoveEmptyEntries from dropping an empty label. Text that
 			// starts with a space therefore gives Label "" and the command in the second field.
-			var variable = ("_" + text).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-			Label = variable[0].Substring(1);
-			Command = variable.Length > 1 && !variable[1].StartsWith(CLib.ASMMSG) ? variable[1] : "";
-			Operand = variable.Length > 2 && !variable[2].StartsWith(CLib.ASMMSG) ? variable[2] : "";
+			var words = ("_" + text).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+			Label = words[0].Substring(1);
+			Command = words.Length > 1 && !words[1].StartsWith(CLib.ASMMSG) ? words[1] : "";
+			Operand = words.Length > 2 && !words[2].StartsWith(CLib.ASMMSG) ? words[2] : "";
 			// If the text already carries a ";_Line=" tag, that source line is reused instead of
 			// being looked up again.
 			if (Regex.IsMatch(text, @";_Line=\d{6}")) { this.suffix = true;this.line = int.Parse(text.Substring(text.LastIndexOf(ASMMSG) + ASMMSG.Length)); }
@@ -602,12 +602,12 @@ public partial class CLib
 			get;
 			private set;
 		}
-		public CException(string message, ErrorCode code, Int32 line) : base(message)	{Code = code;Level = -2; Line = line;}
+		public CException(string message, ErrorCode code, Int32 line) : base(message)	{Code = code;Level = ERROR; Line = line;}
 		/// <summary>
 		/// Without an explicit line, the error takes the current token's line, or the last token's
 		/// line once parsing has passed the end.
 		/// </summary>
-		public CException(string message, ErrorCode code) : base(message) { Code = code;Level = -2;Line = List.Pos < List.Count() ? List.Line : List[List.Count() - 1].Line; }
+		public CException(string message, ErrorCode code) : base(message) { Code = code;Level = ERROR;Line = List.Pos < List.Count() ? List.Line : List[List.Count() - 1].Line; }
 	}
 	/// <summary>
 	/// A stack of scopes. Lookups search from the innermost scope outward, so an inner name hides
